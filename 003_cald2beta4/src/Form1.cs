@@ -2586,5 +2586,14 @@ namespace cald2beta4
             public string eventID;
         }
 
+        /// <summary>
+        /// An existing all-day event and whether another event shares its start time.
+        /// </summary>
+        private class EventExist
+        {
+            public EventEntry ee;
+            public bool has;
+        }
+
     }
 }

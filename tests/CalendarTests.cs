@@ -146,15 +146,17 @@ namespace Tests
             return entry;
         }
 
-        [Fact]
-        public void AllDayUploadSkipsDaysWithABlankOrPlaceholderDescription()
+        [Theory]
+        [InlineData("001_cald3", "cald3.exe")]
+        [InlineData("003_cald2beta4", "cald2beta4.exe")]
+        public void AllDayUploadSkipsDaysWithABlankOrPlaceholderDescription(string program, string exe)
         {
-            using (SyncRun run = new SyncRun("003_cald2beta4"))
+            using (SyncRun run = new SyncRun(program))
             {
                 run.WriteLogin();
                 run.Log("synclog1.txt", FirstSync + "|0");
                 string days = "";
-                string[] descriptions = { "随记：", "随记：\\n", " ", "party" };
+                string[] descriptions = { "party", "随记：", "随记：\\n", " " };
                 for (int i = 0; i < descriptions.Length; i++)
                 {
                     days += "BEGIN:VEVENT\r\nSUMMARY:全天安排\r\nDESCRIPTION:" + descriptions[i] + "\r\n"
@@ -162,11 +164,11 @@ namespace Tests
                 }
                 run.Write("calendar2.vcs", days);
 
-                run.Run("cald2beta4.exe");
+                run.Run(exe);
 
                 EventEntry uploaded = Assert.Single(run.Events(false));
-                Assert.Equal(new DateTime(2026, 12, 23), uploaded.Times[0].StartTime);
-                Assert.Contains("DTSTART;VALUE=DATE:20261223T000000Z\nDTEND;VALUE=DATE:20261224T000000Z\nSUMMARY:全天安排\nDESCRIPTION:party", run.Read("calendard.vcs"));
+                Assert.Equal(new DateTime(2026, 12, 20), uploaded.Times[0].StartTime);
+                Assert.Contains("DTSTART;VALUE=DATE:20261220T000000Z\nDTEND;VALUE=DATE:20261221T000000Z\nSUMMARY:全天安排\nDESCRIPTION:party", run.Read("calendard.vcs"));
             }
         }
 

@@ -560,6 +560,7 @@ b = System.DateTime.Now;
                         if (line.IndexOf("BEGIN:VEVENT") != -1)
                         {
                             cEvents = new CanlendarEvents();
+                            flagcontent = false;
                         }
                         else if (line.IndexOf("SUMMARY:") != -1)
                         {
@@ -572,8 +573,8 @@ b = System.DateTime.Now;
                             {
                                 // An event counts as having content unless its description is
                                 // blank or only the fixed note prefix, with or without a trailing
-                                // literal "\n". flagcontent is only ever set to true in this
-                                // method.
+                                // literal "\n". flagcontent is cleared at each BEGIN:VEVENT, so
+                                // it speaks for one event only.
                                 if (cEvents.description.Trim() != "" && (cEvents.description.Trim().Equals("随记：") != true) && cEvents.description.Trim().Equals("随记：\\n") != true)
                                 {
                                     flagcontent = true;

@@ -36,8 +36,9 @@ def token(kind, data):
     return bytes([kind]) + struct.pack('<H', len(data)) + data
 
 
-def done(kind, status, count):
-    return bytes([kind]) + struct.pack('<HHQ', status, 0xC1, count)
+def done(kind, status, count, command=0):
+    """A DONE, DONEPROC or DONEINPROC token; command 0xC1 (SELECT) counts rows, not changes."""
+    return bytes([kind]) + struct.pack('<HHQ', status, command, count)
 
 
 def error(message):
@@ -221,7 +222,7 @@ class Handler(socketserver.StreamRequestHandler):
             for column in self.db.execute('pragma table_info("%s")' % table):
                 declared[column[1].lower()] = column[2]
         columns = [(d[0], column_kind(declared.get(d[0].lower()))) for d in cursor.description]
-        return column_metadata(columns) + b''.join(row(columns, r) for r in rows) + done(done_kind, DONE_COUNT, len(rows))
+        return column_metadata(columns) + b''.join(row(columns, r) for r in rows) + done(done_kind, DONE_COUNT, len(rows), 0xC1)
 
 
 class Server(socketserver.ThreadingTCPServer):

@@ -55,18 +55,22 @@ namespace cont2
         /// <summary>The contacts updated at or after dt, deleted ones too when showDeleted.</summary>
         public static List<Contact> getContacts(bool showDeleted, ContactsRequest cr, DateTime dt)
         {
-            ContactsQuery query = new ContactsQuery(feedUri.AbsoluteUri);
-            query.ShowDeleted = showDeleted;
-            query.StartDate = dt;
-            return cr.GetContacts(query).Entries.ToList();
+            return query(cr, showDeleted, dt, DateTime.MinValue);
         }
 
         /// <summary>The contacts last updated before dt: the ones known at the last sync.</summary>
         public static List<Contact> getContacts(ContactsRequest cr, bool showDeleted, DateTime dt)
         {
+            return query(cr, showDeleted, DateTime.MinValue, dt);
+        }
+
+        /// <summary>DateTime.MinValue leaves a bound unset.</summary>
+        private static List<Contact> query(ContactsRequest cr, bool showDeleted, DateTime updatedMin, DateTime updatedMax)
+        {
             ContactsQuery query = new ContactsQuery(feedUri.AbsoluteUri);
             query.ShowDeleted = showDeleted;
-            query.EndDate = dt;
+            query.StartDate = updatedMin;
+            query.EndDate = updatedMax;
             return cr.GetContacts(query).Entries.ToList();
         }
 

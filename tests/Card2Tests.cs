@@ -11,9 +11,7 @@ namespace Tests
         /// <summary>Starts a stand-in from stubs/ and waits for its "listening on host:port" line.</summary>
         private static Process StartStub(string script, string arguments, out string address)
         {
-            DirectoryInfo bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            string stubs = Path.Combine(bin.Parent.Parent.Parent.Parent.FullName, "stubs");
-            ProcessStartInfo start = new ProcessStartInfo("python3", "\"" + Path.Combine(stubs, script) + "\" " + arguments);
+            ProcessStartInfo start = new ProcessStartInfo("python3", "\"" + Path.Combine(SyncRun.Repo, "stubs", script) + "\" " + arguments);
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             Process stub = Process.Start(start);
@@ -32,9 +30,8 @@ namespace Tests
             run.Write("rows.sql", rows);
             Directory.CreateDirectory(run.PathOf("cards/1111111111111"));
             run.Write("cards/1111111111111/zhang.vcf", "BEGIN:VCARD\r\nFN:张三\r\nEND:VCARD");
-            string repo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Parent.Parent.Parent.FullName;
             string ignored, cardServer;
-            using (Process database = StartStub("tds_server.py", "--db \"" + run.PathOf("card.db") + "\" \"" + Path.Combine(repo, "002_card2/BID_FILE.sql") + "\" \"" + run.PathOf("rows.sql") + "\"", out ignored))
+            using (Process database = StartStub("tds_server.py", "--db \"" + run.PathOf("card.db") + "\" \"" + Path.Combine(SyncRun.Repo, "002_card2/BID_FILE.sql") + "\" \"" + run.PathOf("rows.sql") + "\"", out ignored))
             using (Process cards = StartStub("card_server.py", "\"" + run.PathOf("cards") + "\" --port 0", out cardServer))
             {
                 try

@@ -34,15 +34,17 @@ namespace Tests
             Store = Path.Combine(root, "store");
             Directory.CreateDirectory(App);
             Directory.CreateDirectory(Sync);
-            // The tests' own output folder is <repo>/tests/bin/<configuration>/net48.
             DirectoryInfo bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            string built = Path.Combine(bin.Parent.Parent.Parent.Parent.FullName, program, "bin", bin.Parent.Name, bin.Name);
+            string built = Path.Combine(Repo, program, "bin", bin.Parent.Name, bin.Name);
             foreach (string file in Directory.GetFiles(built))
             {
                 File.Copy(file, Path.Combine(App, Path.GetFileName(file)));
             }
             Environment.SetEnvironmentVariable("GDATA_STORE", Store);
         }
+
+        /// <summary>The repository, from the tests' own output folder, tests/bin/configuration/net48.</summary>
+        public static readonly string Repo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Parent.Parent.Parent.FullName;
 
         public string App { get; }
         public string Sync { get; }

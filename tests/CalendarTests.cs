@@ -61,12 +61,15 @@ namespace Tests
             {
                 run.WriteLogin();
                 EventEntry named = run.AddEvent("dentist", "", new DateTime(2026, 12, 2, 8, 0, 0), new DateTime(2026, 12, 2, 9, 0, 0), false);
+                EventEntry known = run.AddEvent("B", "", new DateTime(2026, 12, 23, 10, 0, 0), new DateTime(2026, 12, 23, 11, 0, 0), false);
                 run.AddEvent("A", "x", new DateTime(2026, 12, 24), new DateTime(2026, 12, 25), true);
                 run.AddEvent("B", "y", new DateTime(2026, 12, 24), new DateTime(2026, 12, 25), true);
                 DateTime lastSync = SyncRun.SyncTimeAfterNow();
                 run.Log("synclog1.txt", lastSync.ToString("yyyyMMddHHmmss") + "|0");
                 run.Write("change.txt", "|" + named.EventId);
-                run.Write("calendar.vcs", "BEGIN:VEVENT\r\nGID:\r\nSUMMARY:new meeting\r\nDTSTART:20261222T150000Z\r\nDESCRIPTION:plan\r\nEND:VEVENT\r\n", SyncRun.Gb2312);
+                run.Write("calendar.vcs", "BEGIN:VEVENT\r\nGID:" + known.EventId + "\r\nSUMMARY:B会改\r\nDTSTART:20261223T140000\r\nDESCRIPTION:改到下午\r\n"
+                    + "BEGIN:VALARM\r\nTRIGGER:-PT10M\r\nEND:VALARM\r\nEND:VEVENT\r\n"
+                    + "BEGIN:VEVENT\r\nGID:\r\nSUMMARY:new meeting\r\nDTSTART:20261222T150000Z\r\nDESCRIPTION:plan\r\nEND:VEVENT\r\n", SyncRun.Gb2312);
 
                 run.Run("cald2beta4.exe");
 
@@ -74,10 +77,16 @@ namespace Tests
                 Assert.DoesNotContain(live, e => e.EventId == named.EventId);
                 Assert.Equal("|" + named.EventId, run.Read("changed.txt"));
                 EventEntry uploaded = Assert.Single(live, e => e.Title.Text == "new meeting");
+                Assert.Empty(uploaded.Reminders);
+                When edited = Assert.Single(Assert.Single(live, e => e.EventId == known.EventId).Times);
+                Assert.Equal(new DateTime(2026, 12, 23, 14, 0, 0), edited.StartTime);
+                Assert.Equal(new DateTime(2026, 12, 23, 15, 0, 0), edited.EndTime);
                 EventEntry merged = Assert.Single(live, e => e.Times[0].AllDay);
                 Assert.Equal("全天安排", merged.Title.Text);
                 string vcs = run.Read("calendard.vcs");
-                Assert.Contains("GID:" + uploaded.EventId + "\nDTSTART:20261222T150000Z\nDTEND:20261222T160000Z", vcs);
+                Assert.Contains("GID:" + uploaded.EventId + "\nDTSTART:20261222T150000Z\nDTEND:20261222T160000Z\nACTION:DISPLAY\nSUMMARY:new meeting", vcs);
+                Assert.Single(Gids(vcs), known.EventId);
+                Assert.Contains("GID:" + known.EventId + "\nDTSTART:20261223T140000Z\nDTEND:20261223T150000Z\nACTION:DISPLAY\nSUMMARY:B会改\nDESCRIPTION:改到下午\n", vcs);
                 Assert.Contains("GID:" + merged.EventId + "\nDTSTART;VALUE=DATE:20261224T000000Z", vcs);
                 Assert.Contains("SUMMARY:全天安排\nDESCRIPTION:A:x\\nB:y\n", vcs);
                 Assert.True(System.IO.File.Exists(run.PathOf("finishd.txt")));

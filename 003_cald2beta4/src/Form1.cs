@@ -836,6 +836,7 @@ namespace cald2beta4
                         if (line.IndexOf("BEGIN:VEVENT") != -1)
                         {
                             events = new CanlendarEvents();
+                            hasAlarm = false;
                         }
                         else if (line.IndexOf("SUMMARY:") != -1)
                         {
@@ -871,9 +872,8 @@ namespace cald2beta4
                         }
                         else if (line.IndexOf("BEGIN:VALARM") != -1)
                         {
-                            // hasAlarm is reset only when a new entry is created, so an alarm seen
-                            // on an event that matched the server carries over to the next
-                            // inserted event.
+                            // hasAlarm is reset at each BEGIN:VEVENT, so an alarm speaks for its
+                            // own event only.
                             hasAlarm = true;
                         }
                         else if (line.IndexOf("END:VEVENT") != -1)
@@ -912,9 +912,7 @@ namespace cald2beta4
                                 {
                                     w.StartTime = events.dtStart;
                                     w.EndTime = events.dtEnd;
-                                    // The When is added again to the same Times collection it came
-                                    // from, then the loop stops after the first value.
-                                    serverEntry.Times.Add(w);
+                                    // Only the first When is changed.
                                     break;
                                 }
                                 serverEntry.Update();

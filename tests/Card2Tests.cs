@@ -52,13 +52,14 @@ namespace Tests
             using (SyncRun run = new SyncRun("002_card2"))
             {
                 RunCard2(run, new DateTime(2026, 12, 1, 12, 0, 0),
-                    "1111111111111138000\n2222222222222139000\n3333333333333150000\nshort\n",
+                    "1111111111111138000\n2222222222222139000\n3333333333333150000\nshort\n5555555555555160000\n",
                     "INSERT INTO BID_FILE VALUES ('1111111111111', '138000', '张三', 'D:/cards/zhang.vcf', '2026-12-05 08:00:00');\n"
                     + "INSERT INTO BID_FILE VALUES ('2222222222222', '139000', 'Old', 'old.vcf', '2026-11-01 08:00:00');\n"
-                    + "INSERT INTO BID_FILE VALUES ('3333333333333', '555', '李四', 'li.vcf', '2026-12-05 08:00:00');\n");
+                    + "INSERT INTO BID_FILE VALUES ('3333333333333', '555', '李四', 'li.vcf', '2026-12-05 08:00:00');\n"
+                    + "INSERT INTO BID_FILE VALUES ('5555555555555', '777', '王五', 'wang.vcf', '2026-12-05 08:00:00');\n");
 
                 Assert.Equal("BEGIN:VCARD\nFN:张三\nEND:VCARD\n", run.Read("bjfile1.vcf"));
-                Assert.Equal("3333333333333|李四", run.Read("bjfile2.vcf"));
+                Assert.Equal("3333333333333|李四\n5555555555555|王五\n", run.Read("bjfile2.vcf"));
                 Assert.True(File.Exists(run.PathOf("finishd.txt")));
             }
         }
@@ -75,6 +76,15 @@ namespace Tests
 
                 Assert.Equal("BEGIN:VCARD\nFN:张三\nEND:VCARD\n", run.Read("bjfile1.vcf"));
                 Assert.Equal("", run.Read("bjfile2.vcf"));
+            }
+        }
+
+        [Fact]
+        public void WithoutASyncLogCard2HasNoFolderToWriteAndEndsWithoutAnError()
+        {
+            using (SyncRun run = new SyncRun("002_card2"))
+            {
+                Assert.DoesNotContain("Exception", run.Run("card2.exe"));
             }
         }
     }

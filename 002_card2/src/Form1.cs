@@ -81,6 +81,7 @@ namespace card2
                         if (s != string.Empty)
                             BM.Add(s);
                     }
+                    sr.Close();
                 }
             }
 
@@ -125,6 +126,7 @@ namespace card2
                         string URL = "http://vcf-files.example/VCF/" + BMModel.Bid.Trim() + "/" + name;
                         WebClient wc = new WebClient();
                         Byte[] pageData = wc.DownloadData(URL);
+                        wc.Dispose();
                         string pageHtml = Encoding.UTF8.GetString(pageData);
 
                         sb1.Append(pageHtml);
@@ -134,13 +136,14 @@ namespace card2
                 else
                 {
                     // If the BID exists but the phone number does not match, its BID and name go
-                    // to bjfile2.
+                    // to bjfile2, one line each.
                     string sql2 = "select * from BID_FILE where BID=@bid";
                     SqlParameter[] param = { new SqlParameter("@bid", bid) };
                     BMModel = bll.getBM(sql2, param);
                     if (BMModel != null)
                     {
                         sb2.Append(bid + "|" + BMModel.BName);
+                        sb2.Append("\r\n");
                     }
                 }
             }
@@ -156,7 +159,10 @@ namespace card2
 
         private void WriteFile(StringBuilder sbContent, string path)
         {
-            // Overwrites any existing file rather than appending.
+            // Without a sync log there is no folder to write to. Overwrites any existing file
+            // rather than appending.
+            if (path == null)
+                return;
             System.IO.StreamWriter sw = new System.IO.StreamWriter(path, false, Encoding.UTF8);
             sw.Write(sbContent.ToString());
             sw.Close();

@@ -44,7 +44,7 @@ namespace Tests
                 cr.Delete(third);
                 File.Delete(run.PathOf("contacts.vcf"));
                 run.Log("synclog.txt", lastSync.ToString("yyyyMMddHHmmss"));
-                run.Write("change.txt", Gid(uploaded[1]) + "|");
+                run.Write("change.txt", Gid(uploaded[1]) + "|" + Gid(uploaded[0]).Substring(0, 8) + "|");
                 Directory.CreateDirectory(run.PathOf("photo"));
                 byte[] photo = { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3 };
                 File.WriteAllBytes(run.PathOf("photo/" + Gid(uploaded[0]) + ".jpg"), photo);

@@ -97,9 +97,9 @@ namespace cont2
                     {
                         foreach (string i in ids)
                         {
-                            // The match is a substring test, so an id that appears inside a longer
-                            // Id also selects that contact.
-                            if (l.Id.IndexOf(i) != -1)
+                            // An id names the contact whose Id ends in it after the last '/', the
+                            // form written to changed.txt.
+                            if (l.Id.Substring(l.Id.LastIndexOf('/') + 1) == i)
                             {
                                 // Contains stops one contact being added twice when several ids
                                 // match it.
@@ -181,6 +181,7 @@ namespace cont2
             {
                 StreamReader sr = new StreamReader(sysLog);
                 string[] result = sr.ReadToEnd().Trim().Split(new char[] { '|' });
+                sr.Close();
                 string folderPath = result[0];
                 string times = result[1];
                 // The sentinel 19001201120000 marks a first run, which skips the deleted-contact

@@ -18,7 +18,7 @@ namespace cald1
         public string logPath = Form1.appstring + "\\synclog1.txt";                // last syn time temp
         public string deletevcf = Form1.appstring + "\\contsync\\" + "change.txt";
         public string filePath = Form1.appstring + "\\contsync\\contacts.vcf";           // temp file
-        public string folderPath = Form1.appstring + "\\contsync";            // temp folder
+        public string folderPath = Form1.appstring + "\\contsync\\";            // temp folder
         public string alldayFile = Form1.appstring + "/cal/calendar2.vcs";
         
         private List<EventEntry> LocalandServer = new List<EventEntry>();//records the local and updated server events
@@ -299,9 +299,10 @@ namespace cald1
                         {
                             // Because showdeleted=false is set, the server already omits deleted
                             // events; this status check additionally drops any canceled entries
-                            // that still come back.
+                            // that still come back. An event is taken once, whatever its times.
                             if (curEvt.Status.Value!= "http://schemas.google.com/g/2005#event.canceled")
                             list.Add(curEvt);
+                            break;
                         }
                     }                  
                 }
@@ -469,6 +470,7 @@ namespace cald1
                         {
                             if (curEvt.Status.Value != "http://schemas.google.com/g/2005#event.canceled")
                             list.Add(curEvt);
+                            break;
                         }
                     }
                 }
@@ -646,15 +648,12 @@ namespace cald1
                             {
                                 // An entry that already carries the all-day title contributes its
                                 // content with no prefix. Any other entry contributes its content
-                                // after "title:".
-                                if (ee.Title.Text.Trim() == "全天安排")
-                                    ee.Title.Text = "";                 
-                                else
-                                    ee.Title.Text = ee.Title.Text + ":";
+                                // after "title:"; its own title stays as it is.
+                                string prefix = ee.Title.Text.Trim() == "全天安排" ? "" : ee.Title.Text + ":";
                                 // Each merged piece starts on a new line of the kept entry's
                                 // content.
-                                ee2.Content.Content = ee2.Content.Content +"\n"+ee.Title.Text + ee.Content.Content;
-                                ee2.Content.Content.Replace("\\n", "\n");
+                                ee2.Content.Content = ee2.Content.Content +"\n"+prefix + ee.Content.Content;
+                                ee2.Content.Content = ee2.Content.Content.Replace("\\n", "\n");
                                 flag = true;
                                 // This break exits only the inner loop over ee2's times; the
                                 // search then continues with the next kept entry, so a single

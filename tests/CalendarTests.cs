@@ -35,7 +35,7 @@ namespace Tests
                 run.Write("calendar.vcs", "BEGIN:VCALENDAR\r\n"
                     + "BEGIN:VEVENT\r\nGID:\r\nSUMMARY:会议\r\nDTSTART:20261220T093000Z\r\nDTEND:20261220T103000Z\r\nDESCRIPTION:room 1\\nfloor 2\r\n"
                     + "BEGIN:VALARM\r\nTRIGGER:-PT10M\r\nEND:VALARM\r\nEND:VEVENT\r\n"
-                    + "BEGIN:VEVENT\r\nGID:\r\nSUMMARY:lunch\r\nDTSTART:20261221T120000Z\r\nDESCRIPTION:\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n", SyncRun.Gb2312);
+                    + "BEGIN:VEVENT\r\nGID:\r\nSUMMARY:lunch\r\nDTSTART:20261221T120000Z\r\nDTEND:20261221T123000Z\r\nDESCRIPTION:\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n", SyncRun.Gb2312);
                 run.Write("calendar2.vcs", "BEGIN:VEVENT\r\nSUMMARY:全天安排\r\nDESCRIPTION:birthday\r\n"
                     + "DTSTART;VALUE=DATE:20261225\r\nDTEND;VALUE=DATE:20261226\r\nEND:VEVENT\r\n");
 
@@ -49,6 +49,7 @@ namespace Tests
                 Assert.Contains("SUMMARY:会议\nDESCRIPTION:room 1\\nfloor 2", vcs);
                 Assert.Contains("DTSTART:20261220T093000Z\nDTEND:20261220T103000Z\nACTION:DISPLAY\nBEGIN:VALARM\nTRIGGER:-PT10M", vcs);
                 Assert.Equal(1, Count(vcs, "TRIGGER:-PT10M"));
+                Assert.Contains("DTSTART:20261221T120000Z\nDTEND:20261221T123000Z\nACTION:DISPLAY\nSUMMARY:lunch", vcs);
                 Assert.Contains("DTSTART;VALUE=DATE:20261225T000000Z\nDTEND;VALUE=DATE:20261226T000000Z\nSUMMARY:全天安排\nDESCRIPTION:birthday", vcs);
                 Assert.True(System.IO.File.Exists(run.PathOf("finishd.txt")));
             }
@@ -64,12 +65,17 @@ namespace Tests
                 EventEntry known = run.AddEvent("B", "", new DateTime(2026, 12, 23, 10, 0, 0), new DateTime(2026, 12, 23, 11, 0, 0), false);
                 run.AddEvent("A", "x", new DateTime(2026, 12, 24), new DateTime(2026, 12, 25), true);
                 run.AddEvent("B", "y", new DateTime(2026, 12, 24), new DateTime(2026, 12, 25), true);
+                run.AddEvent("C", "z", new DateTime(2026, 12, 24), new DateTime(2026, 12, 25), true);
+                run.AddEvent("old day", "w", new DateTime(2026, 12, 26), new DateTime(2026, 12, 27), true);
                 DateTime lastSync = SyncRun.SyncTimeAfterNow();
                 run.Log("synclog1.txt", lastSync.ToString("yyyyMMddHHmmss") + "|0");
                 run.Write("change.txt", "|" + named.EventId);
                 run.Write("calendar.vcs", "BEGIN:VEVENT\r\nGID:" + known.EventId + "\r\nSUMMARY:B会改\r\nDTSTART:20261223T140000\r\nDESCRIPTION:改到下午\r\n"
                     + "BEGIN:VALARM\r\nTRIGGER:-PT10M\r\nEND:VALARM\r\nEND:VEVENT\r\n"
+                    + "BEGIN:VEVENT\r\nSUMMARY:call\r\nDTSTART:20261222T090000\r\nDTEND:20261222T093000\r\nEND:VEVENT\r\n"
                     + "BEGIN:VEVENT\r\nGID:\r\nSUMMARY:new meeting\r\nDTSTART:20261222T150000Z\r\nDESCRIPTION:plan\r\nEND:VEVENT\r\n", SyncRun.Gb2312);
+                run.Write("calendar2.vcs", "BEGIN:VEVENT\r\nSUMMARY:全天安排\r\nDTSTART;VALUE=DATE:20261226\r\nDTEND;VALUE=DATE:20261227\r\nEND:VEVENT\r\n"
+                    + "BEGIN:VEVENT\r\nSUMMARY:全天安排\r\nDESCRIPTION:party\r\nDTSTART;VALUE=DATE:20261227\r\nDTEND;VALUE=DATE:20261228\r\nEND:VEVENT\r\n");
 
                 run.Run("cald2beta4.exe");
 
@@ -81,14 +87,18 @@ namespace Tests
                 When edited = Assert.Single(Assert.Single(live, e => e.EventId == known.EventId).Times);
                 Assert.Equal(new DateTime(2026, 12, 23, 14, 0, 0), edited.StartTime);
                 Assert.Equal(new DateTime(2026, 12, 23, 15, 0, 0), edited.EndTime);
-                EventEntry merged = Assert.Single(live, e => e.Times[0].AllDay);
+                When call = Assert.Single(Assert.Single(live, e => e.Title.Text == "call").Times);
+                Assert.Equal(new DateTime(2026, 12, 22, 9, 30, 0), call.EndTime);
+                Assert.Equal(new[] { new DateTime(2026, 12, 24), new DateTime(2026, 12, 27) },
+                    live.Where(e => e.Times[0].AllDay).Select(e => e.Times[0].StartTime).OrderBy(t => t));
+                EventEntry merged = Assert.Single(live, e => e.Times[0].AllDay && e.Times[0].StartTime.Day == 24);
                 Assert.Equal("全天安排", merged.Title.Text);
                 string vcs = run.Read("calendard.vcs");
                 Assert.Contains("GID:" + uploaded.EventId + "\nDTSTART:20261222T150000Z\nDTEND:20261222T160000Z\nACTION:DISPLAY\nSUMMARY:new meeting", vcs);
                 Assert.Single(Gids(vcs), known.EventId);
                 Assert.Contains("GID:" + known.EventId + "\nDTSTART:20261223T140000Z\nDTEND:20261223T150000Z\nACTION:DISPLAY\nSUMMARY:B会改\nDESCRIPTION:改到下午\n", vcs);
                 Assert.Contains("GID:" + merged.EventId + "\nDTSTART;VALUE=DATE:20261224T000000Z", vcs);
-                Assert.Contains("SUMMARY:全天安排\nDESCRIPTION:A:x\\nB:y\n", vcs);
+                Assert.Contains("SUMMARY:全天安排\nDESCRIPTION:A:x\\nB:y\\nC:z\n", vcs);
                 Assert.True(System.IO.File.Exists(run.PathOf("finishd.txt")));
             }
         }
@@ -178,6 +188,24 @@ namespace Tests
                 EventEntry uploaded = Assert.Single(run.Events(false));
                 Assert.Equal(new DateTime(2026, 12, 20), uploaded.Times[0].StartTime);
                 Assert.Contains("DTSTART;VALUE=DATE:20261220T000000Z\nDTEND;VALUE=DATE:20261221T000000Z\nSUMMARY:全天安排\nDESCRIPTION:party", run.Read("calendard.vcs"));
+            }
+        }
+
+        [Theory]
+        [InlineData("001_cald3", "cald3.exe")]
+        [InlineData("003_cald2beta4", "cald2beta4.exe")]
+        public void APhoneTimeThatCannotBeReadStopsTheRunBeforeAnythingIsWrittenBack(string program, string exe)
+        {
+            using (SyncRun run = new SyncRun(program))
+            {
+                run.WriteLogin();
+                run.Log("synclog1.txt", FirstSync + "|0");
+                run.Write("calendar.vcs", "BEGIN:VEVENT\r\nGID:\r\nSUMMARY:lunch\r\nDTSTART:2026-12-21T12:00\r\nDESCRIPTION:\r\nEND:VEVENT\r\n", SyncRun.Gb2312);
+
+                Assert.Contains("FormatException", run.Run(exe));
+
+                Assert.False(System.IO.File.Exists(run.PathOf("calendard.vcs")));
+                Assert.False(System.IO.File.Exists(run.PathOf("finishd.txt")));
             }
         }
 

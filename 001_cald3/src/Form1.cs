@@ -56,7 +56,7 @@ namespace cald3
         /// <summary>
         /// 需要上传的日历路径
         /// </summary>
-        public string folderPath = appstring + "\\contsync";
+        public string folderPath = appstring + "\\contsync\\";
         /// <summary>
         /// 需要更新的Google全天事件那些日历文件路径
         /// </summary>
@@ -370,8 +370,7 @@ b = System.DateTime.Now;
 							}
 							else if (content.IndexOf("DTSTART:") != -1)
 							{							
-                                // The local file supplies only DTSTART for timed events. The end
-                                // is always set to the start plus one hour.
+                                // The end is the start plus one hour unless a DTEND line follows.
                                 When when = new When();
 								when.StartTime = CalendarTime(tempCStr);
                                 cEvents.dtStart = when.StartTime;
@@ -379,6 +378,12 @@ b = System.DateTime.Now;
                                 cEvents.dtEnd = when.EndTime;
 
 							}
+                            else if (content.IndexOf("DTEND:") != -1)
+                            {
+                                // An empty DTEND line keeps the one-hour end.
+                                if (!string.IsNullOrEmpty(tempCStr))
+                                    cEvents.dtEnd = CalendarTime(tempCStr);
+                            }
                             else if (content.IndexOf("GID:") != -1)
                             {
                                 if (!string.IsNullOrEmpty(tempCStr))
@@ -463,7 +468,9 @@ b = System.DateTime.Now;
 					}
 					catch
 					{
-						;
+						// The account was cleared already: the run stops here, so nothing is
+						// written back over the phone's calendar.
+						throw;
 					}
 					finally
 					{
@@ -607,12 +614,15 @@ b = System.DateTime.Now;
                 }
                 catch
                 {
-                    ;
+                    throw;
                 }
                 finally
                 {
-                    streamReader.Close();
-                    streamReader.Dispose();
+                    if (streamReader != null)
+                    {
+                        streamReader.Close();
+                        streamReader.Dispose();
+                    }
                 }
 
 				EventQuery eventQueryExist = new EventQuery("https://www.google.com/calendar/feeds/default/private/full");
@@ -731,7 +741,8 @@ b = System.DateTime.Now;
         /// selectCase chooses the deleted/hidden flags and how events are filtered by all-day and
         /// cancelled status. An unknown case returns null. With "y" the query starts at sysTime,
         /// with "n" it ends at sysTime, and any other value applies no date bound. An event with
-        /// several matching When entries is added once per match.
+        /// several matching When entries is added once per match, but once only for "existcommon"
+        /// and "existfullday".
         /// </summary>
         private List<EventEntry> getAllEvents(string selectCase,string updateAftersystemtime)
         {
@@ -843,6 +854,7 @@ b = System.DateTime.Now;
                                     {
                                         if (ee.Status.Value != "http://schemas.google.com/g/2005#event.canceled")
                                             needEvents.Add(ee);
+                                        break;
                                     }
                                 }
                             }
@@ -1045,6 +1057,7 @@ b = System.DateTime.Now;
                                                         {
                                                             if (ee.Status.Value != "http://schemas.google.com/g/2005#event.canceled")
                                                                 needEvents.Add(ee);
+                                                            break;
                                                         }
                                                     }
                                                 }
@@ -1123,7 +1136,7 @@ b = System.DateTime.Now;
 			}
 
 
-			content.Append("SUMMARY:" + ee.Title.Text.Replace("\\n", Environment.NewLine) + "\n");
+			content.Append("SUMMARY:" + ee.Title.Text.Replace("\n", "\\n") + "\n");
 
 			// Real newlines in the description are written back as literal "\n", the form the
 			// readers above expect.

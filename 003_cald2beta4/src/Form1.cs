@@ -20,7 +20,7 @@ namespace cald2beta4
         public string logPath = appstring + "\\synclog1.txt";
         public string deletevcf = appstring + "\\contsync\\change.txt";
         public string filePath = appstring + "\\contsync\\contacts.vcf";
-        public string folderPath = appstring + "\\contsync";
+        public string folderPath = appstring + "\\contsync\\";
         public string alldayFile = appstring + "/cal/calendar2.vcs";
 
 
@@ -442,6 +442,7 @@ namespace cald2beta4
                         {
                             if (((SimpleElement)entry.Status).Value != "http://schemas.google.com/g/2005#event.canceled")
                                 list.Add(entry);
+                            break;
                         }
                     }
 
@@ -497,6 +498,7 @@ namespace cald2beta4
                         {
                             if (((SimpleElement)entry.Status).Value == "http://schemas.google.com/g/2005#event.canceled")
                                 list.Add(entry);
+                            break;
                         }
                     }
 
@@ -577,6 +579,7 @@ namespace cald2beta4
                         {
                             if (((SimpleElement)entry.Status).Value == "http://schemas.google.com/g/2005#event.canceled")
                                 list.Add(entry);
+                            break;
 
                         }
                     }
@@ -605,6 +608,7 @@ namespace cald2beta4
                         {
                             if (((SimpleElement)entry.Status).Value != "http://schemas.google.com/g/2005#event.canceled")
                                 list.Add(entry);
+                            break;
                         }
                     }
 
@@ -821,10 +825,10 @@ namespace cald2beta4
                 query.ExtraParameters = "showdeleted=true&showhidden=true&max-results=100000";
                 EventFeed feed = service.Query(query);
 
-                StreamReader sr = new StreamReader(filePath, Encoding.GetEncoding("gb2312"));
                 // "existcommon" with a value other than "y" or "n" returns every existing timed
                 // event, with no date bound.
                 eventEntryList = getAllEvents("existcommon", "Q");
+                StreamReader sr = new StreamReader(filePath, Encoding.GetEncoding("gb2312"));
                 try
                 {
                     bool hasAlarm = false;
@@ -837,6 +841,7 @@ namespace cald2beta4
                         {
                             events = new CanlendarEvents();
                             hasAlarm = false;
+                            gid = string.Empty;
                         }
                         else if (line.IndexOf("SUMMARY:") != -1)
                         {
@@ -844,18 +849,23 @@ namespace cald2beta4
                         }
                         else if (line.IndexOf("DTSTART:") != -1)
                         {
-                            // The file's end time is ignored; every local timed event is given a
-                            // one-hour length from its start.
+                            // The end is the start plus one hour unless a DTEND line follows.
                             When w = new When();
                             w.StartTime = CalendarTime(keyvalue);
                             events.dtStart = w.StartTime;
                             w.EndTime = w.StartTime.AddHours(1.0);
                             events.dtEnd = w.EndTime;
                         }
+                        else if (line.IndexOf("DTEND:") != -1)
+                        {
+                            // An empty DTEND line keeps the one-hour end.
+                            if (!string.IsNullOrEmpty(keyvalue))
+                                events.dtEnd = CalendarTime(keyvalue);
+                        }
                         else if (line.IndexOf("GID:") != -1)
                         {
-                            // gid is kept between events, so an event without a GID line reuses
-                            // the previous event's id.
+                            // gid is cleared at each BEGIN:VEVENT, so an event without a GID line
+                            // is a new one.
                             if (!string.IsNullOrEmpty(keyvalue))
                             {
                                 gid = keyvalue;
@@ -944,7 +954,8 @@ namespace cald2beta4
                 }
                 catch
                 {
-
+                    // The run stops here, so nothing is written back over the phone's calendar.
+                    throw;
                 }
                 finally
                 {
@@ -1044,11 +1055,13 @@ namespace cald2beta4
                     {
                         if (isSameTime(qq.ee, cc))
                         {
-                            // The first event of a day keeps being rewritten to hold
-                            // "title:content" for itself followed by each later one; e.g. A:x and
-                            // B:y give "A:x\nB:y", and a third C:z wraps that again with A's title
-                            // prepended.
-                            cc.Content.Content = cc.Title.Text + ":" + cc.Content.Content.Replace("\\n", "\n") + "\n" + qq.ee.Title.Text + ":" + qq.ee.Content.Content.Replace("\\n", "\n");
+                            // The first event of a day comes to hold "title:content" for itself
+                            // followed by each later one, e.g. "A:x\nB:y\nC:z"; an event already
+                            // under the merged title adds its content with no prefix.
+                            string first = cc.Title.Text == "全天安排" ? "" : cc.Title.Text + ":";
+                            string next = qq.ee.Title.Text == "全天安排" ? "" : qq.ee.Title.Text + ":";
+                            cc.Content.Content = first + cc.Content.Content.Replace("\\n", "\n") + "\n" + next + qq.ee.Content.Content.Replace("\\n", "\n");
+                            cc.Title.Text = "全天安排";
                             isId = true;
                             break;
                         }
@@ -1660,8 +1673,7 @@ namespace cald2beta4
         }
 
         /// <summary>
-        /// Newlines stored as "\n" text in the local file become real line breaks; a null
-        /// description throws here.
+        /// Newlines stored as "\n" text in the local file become real line breaks.
         /// </summary>
         private EventEntry giveValue(CanlendarEvents ces, bool isallday)
         {
@@ -2027,7 +2039,7 @@ namespace cald2beta4
             }
             else
             {
-                vcsb.Append("SUMMARY:" + dealNeline(ee.Title.Text) + "\n");
+                vcsb.Append("SUMMARY:" + ee.Title.Text.Replace("\n", "\\n") + "\n");
                 vcsb.Append("DESCRIPTION:" + ee.Content.Content.Replace("\n", "\\n") + "\n");
             }
 
@@ -2511,11 +2523,15 @@ namespace cald2beta4
                 }
                 catch
                 {
+                    throw;
                 }
                 finally
                 {
-                    sr.Close();
-                    sr.Dispose();
+                    if (sr != null)
+                    {
+                        sr.Close();
+                        sr.Dispose();
+                    }
                 }
 
 
@@ -2573,14 +2589,14 @@ namespace cald2beta4
 
         /// <summary>
         /// One event parsed from a local file; fields stay null or default when their lines are
-        /// missing, and later code reads description without a null check.
+        /// missing, and a missing description is empty.
         /// </summary>
         private class CanlendarEvents
         {
             public string summary;
             public DateTime dtStart;
             public DateTime dtEnd;
-            public string description;
+            public string description = string.Empty;
             public string eventID;
         }
 

@@ -27,7 +27,7 @@ namespace Tests
         [Fact]
         public void Cald3ReplacesTheAccountsEventsWithThePhonesAndWritesThemBack()
         {
-            using (SyncRun run = new SyncRun("001_cald3"))
+            using (SyncRun run = new SyncRun("cald3"))
             {
                 run.WriteLogin();
                 EventEntry old = run.AddEvent("old", "", new DateTime(2026, 12, 1, 8, 0, 0), new DateTime(2026, 12, 1, 9, 0, 0), false);
@@ -58,7 +58,7 @@ namespace Tests
         [Fact]
         public void Cald2beta4AppliesThePhonesChangesMergesAllDayEventsAndReportsServerDeletions()
         {
-            using (SyncRun run = new SyncRun("003_cald2beta4"))
+            using (SyncRun run = new SyncRun("cald2beta4"))
             {
                 run.WriteLogin();
                 EventEntry named = run.AddEvent("dentist", "", new DateTime(2026, 12, 2, 8, 0, 0), new DateTime(2026, 12, 2, 9, 0, 0), false);
@@ -106,7 +106,7 @@ namespace Tests
         [Fact]
         public void Cald1WritesTheTimedEventsAndOneMergedAllDayEntryPerDay()
         {
-            using (SyncRun run = new SyncRun("005_cald1"))
+            using (SyncRun run = new SyncRun("cald1"))
             {
                 run.WriteLogin();
                 run.AddEvent("standup", "daily", new DateTime(2026, 12, 21, 9, 0, 0), new DateTime(2026, 12, 21, 9, 15, 0), false);
@@ -166,8 +166,8 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("001_cald3", "cald3.exe")]
-        [InlineData("003_cald2beta4", "cald2beta4.exe")]
+        [InlineData("cald3", "cald3.exe")]
+        [InlineData("cald2beta4", "cald2beta4.exe")]
         public void AllDayUploadSkipsDaysWithABlankOrPlaceholderDescription(string program, string exe)
         {
             using (SyncRun run = new SyncRun(program))
@@ -192,8 +192,8 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("001_cald3", "cald3.exe")]
-        [InlineData("003_cald2beta4", "cald2beta4.exe")]
+        [InlineData("cald3", "cald3.exe")]
+        [InlineData("cald2beta4", "cald2beta4.exe")]
         public void APhoneTimeThatCannotBeReadStopsTheRunBeforeAnythingIsWrittenBack(string program, string exe)
         {
             using (SyncRun run = new SyncRun(program))
@@ -212,7 +212,7 @@ namespace Tests
         [Fact]
         public void DeltimeWindowDeletesOnlyEventsStartingBeforeTheCutoffAndDoesNotReportThem()
         {
-            using (SyncRun run = new SyncRun("003_cald2beta4"))
+            using (SyncRun run = new SyncRun("cald2beta4"))
             {
                 run.WriteLogin();
                 DateTime now = DateTime.Now;
@@ -231,7 +231,7 @@ namespace Tests
         [Fact]
         public void MissingLoginFailsAtTheFirstQueryAndWritesNothing()
         {
-            using (SyncRun run = new SyncRun("005_cald1"))
+            using (SyncRun run = new SyncRun("cald1"))
             {
                 run.Log("synclog1.txt", FirstSync + "|0");
 

@@ -31,7 +31,7 @@ namespace Tests
             Directory.CreateDirectory(run.PathOf("cards/1111111111111"));
             run.Write("cards/1111111111111/zhang.vcf", "BEGIN:VCARD\r\nFN:张三\r\nEND:VCARD");
             string ignored, cardServer;
-            using (Process database = StartStub("tds_server.py", "--db \"" + run.PathOf("card.db") + "\" \"" + Path.Combine(SyncRun.Repo, "002_card2/BID_FILE.sql") + "\" \"" + run.PathOf("rows.sql") + "\"", out ignored))
+            using (Process database = StartStub("tds_server.py", "--db \"" + run.PathOf("card.db") + "\" \"" + Path.Combine(SyncRun.Repo, "card2/BID_FILE.sql") + "\" \"" + run.PathOf("rows.sql") + "\"", out ignored))
             using (Process cards = StartStub("card_server.py", "\"" + run.PathOf("cards") + "\" --port 0", out cardServer))
             {
                 try
@@ -49,7 +49,7 @@ namespace Tests
         [Fact]
         public void Card2DownloadsCardsUpdatedSinceTheSyncAndListsBidsWhosePhoneDiffers()
         {
-            using (SyncRun run = new SyncRun("002_card2"))
+            using (SyncRun run = new SyncRun("card2"))
             {
                 RunCard2(run, new DateTime(2026, 12, 1, 12, 0, 0),
                     "1111111111111138000\n2222222222222139000\n3333333333333150000\nshort\n5555555555555160000\n",
@@ -67,7 +67,7 @@ namespace Tests
         [Fact]
         public void ABareBidMatchesAnEmptyPhoneAndARowUpdatedAtTheSyncTimeIsNotDownloaded()
         {
-            using (SyncRun run = new SyncRun("002_card2"))
+            using (SyncRun run = new SyncRun("card2"))
             {
                 RunCard2(run, new DateTime(2026, 12, 1, 12, 0, 0),
                     "1111111111111\n4444444444444140000\n",
@@ -82,7 +82,7 @@ namespace Tests
         [Fact]
         public void WithoutASyncLogCard2HasNoFolderToWriteAndEndsWithoutAnError()
         {
-            using (SyncRun run = new SyncRun("002_card2"))
+            using (SyncRun run = new SyncRun("card2"))
             {
                 Assert.DoesNotContain("Exception", run.Run("card2.exe"));
             }

@@ -23,7 +23,7 @@ namespace Tests
         [Fact]
         public void Cont2UploadsThePhonesContactsAndPhotosAndAppliesDeletionsBothWays()
         {
-            using (SyncRun run = new SyncRun("004_cont2"))
+            using (SyncRun run = new SyncRun("cont2"))
             {
                 run.WriteLogin();
                 ContactsRequest cr = Ghelper.getContactRequestByPath(run.PathOf("finish.txt"));
@@ -61,7 +61,7 @@ namespace Tests
         [Fact]
         public void VCardsReadAndWrittenBackKeepNamesPhoneTypesAndEmails()
         {
-            using (SyncRun run = new SyncRun("004_cont2"))
+            using (SyncRun run = new SyncRun("cont2"))
             {
                 run.WriteLogin();
                 ContactsRequest cr = Ghelper.getContactRequestByPath(run.PathOf("finish.txt"));
@@ -77,7 +77,7 @@ namespace Tests
         [Fact]
         public void ACardUpdatesTheLiveContactItsGidNamesAndAnyOtherIsInserted()
         {
-            using (SyncRun run = new SyncRun("004_cont2"))
+            using (SyncRun run = new SyncRun("cont2"))
             {
                 run.WriteLogin();
                 ContactsRequest cr = Ghelper.getContactRequestByPath(run.PathOf("finish.txt"));

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using Google.GData.Calendar;
 using Google.GData.Client;
 using Google.GData.Extensions;
-using Net = System;
 
 
 
@@ -29,7 +28,7 @@ namespace cald3
         /// </summary>
         public static string appstring = Application.StartupPath;
 
-        public static bool flag = false;
+        public static bool isFirstSync = false;
 
         public static DateTime queryStart = DateTime.MinValue;
 
@@ -100,36 +99,25 @@ namespace cald3
             getFilePath();
             this.service = loginIn();
 
-            DateTime b =new DateTime();
-
-              DateTime e =new DateTime();
-            b = System.DateTime.Now;
-// The order matters: clear the online calendar first, then upload timed events, then all-day
-// events, then download. Without the clear, re-uploading the local files would duplicate every
-// event already online. The download must come last so the file reflects the uploads. The b/e
-// timestamps around each step are never read.
-DeleteAllCalendar();
-              e = System.DateTime.Now;
-b = System.DateTime.Now;
+            // The order matters: clear the online calendar first, then upload timed events, then
+            // all-day events, then download. Without the clear, re-uploading the local files would
+            // duplicate every event already online. The download must come last so the file
+            // reflects the uploads.
+            DeleteAllCalendar();
             readCalenderAndUpdate();
-              e = System.DateTime.Now;
-b = System.DateTime.Now;
             readAlldayCalendarAndUpdateBeta3();
-              e = System.DateTime.Now;
-            b = System.DateTime.Now;
             readAllEvents();
-              e = System.DateTime.Now;
 
             this.Hide();
 
             int tid = System.Diagnostics.Process.GetCurrentProcess().Id;
 
-            System.Diagnostics.Process explorer = System.Diagnostics.Process.GetProcessById(tid);
+            System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(tid);
 
             // Killing the current process ends the run here, so the constructor never returns and
             // the form is never shown. The completion stamp written by readAllEvents is therefore
             // the last thing the program does.
-            explorer.Kill();
+            process.Kill();
         }
 
 		private void getFilePath()
@@ -143,26 +131,25 @@ b = System.DateTime.Now;
 				string content = streamReader.ReadLine();
 				// The first log line is expected as "folder|yyyyMMddHHmmss|deltime". The folder
 				// part is used directly as a prefix for file names, so it must end with a path
-				// separator. The ascasd[1] access needs at least two '|' characters. Any parse
-				// failure is swallowed, and the default paths set in the field initialisers stay
-				// in effect.
+				// separator. The timeAndDeltime[1] access needs at least two '|' characters. Any
+				// parse failure is swallowed, and the default paths set in the field initialisers
+				// stay in effect.
 				string pathstring = content.Substring(0, content.IndexOf("|"));
 
-                int temLastIndex = content.LastIndexOf("|");
 	
 				string serverTimeContent = content.Substring(content.IndexOf("|") + 1).Trim();
 
-                string[] ascasd = serverTimeContent.Split('|');
+                string[] timeAndDeltime = serverTimeContent.Split('|');
 
-                serverTimeContent = ascasd[0];
+                serverTimeContent = timeAndDeltime[0];
 
-                deltime = ascasd[1];
+                deltime = timeAndDeltime[1];
 
-				// This fixed timestamp value sets the static flag. The conversion below still runs
+				// This fixed timestamp value marks a first sync. The conversion below still runs
 				// on it.
 				if (serverTimeContent.Equals("19001201120000"))
 				{
-					flag = true;
+					isFirstSync = true;
 				}
 				
 				content = pathstring;
@@ -287,7 +274,6 @@ b = System.DateTime.Now;
             eventQuery.ExtraParameters = "showdeleted=false&showhidden=true&max-results=100000";
             EventFeed feed1 = service.Query(eventQuery);
             int i = 0;
-            List<EventEntry> deletedEventEntryList = new List<EventEntry>();
             
             AtomFeed batchRequest = new AtomFeed(feed1);
 
@@ -303,15 +289,13 @@ b = System.DateTime.Now;
                     entry.BatchData = new GDataBatchEntryData("delete" + i++, GDataBatchOperationType.delete);
                     batchRequest.Entries.Add(entry);
 
-                    deletedEventEntryList.Add(entry);
-
 
                     // Whenever the counter hits a multiple of 980, the accumulated deletes are
                     // sent as one batch and the request is emptied. Any remainder is sent after
                     // the loop.
                     if (i % 980 == 0)
                     {
-                        EventFeed returnFeed = (EventFeed)service.Batch(batchRequest, new Uri(feed1.Batch));
+                        service.Batch(batchRequest, new Uri(feed1.Batch));
 
                         batchRequest.Entries.Clear();
                     }
@@ -339,10 +323,7 @@ b = System.DateTime.Now;
 		{
 			string content = string.Empty;
 			string tcontent = string.Empty;
-            string discription = string.Empty;
             List<EventEntry> eventEntryList = new List<EventEntry>();
-
-            List<CanlendarEvents> ddListEvent = new List<CanlendarEvents>();
 
             CanlendarEvents cEvents = new CanlendarEvents();
 			
@@ -437,7 +418,6 @@ b = System.DateTime.Now;
 						eventQuery.ExtraParameters = "showdeleted=true&showhidden=true&max-results=100000";
 						EventFeed feed = service.Query(eventQuery);
 						AtomFeed batchRequest = new AtomFeed(feed);
-						List<EventEntry> entryList = new List<EventEntry>();
 						foreach (EventEntry eventEntry in eventEntryList)
 						{
 							
@@ -446,14 +426,11 @@ b = System.DateTime.Now;
 							// Batch ids only need to be unique within one request. The counter i
 							// makes them distinct.
 							eventEntry.BatchData = new GDataBatchEntryData("h"+ i + "dfadfadfdf", GDataBatchOperationType.insert);
-							entryList.Add(eventEntry);
 							// Inserts are sent in batches of 980, and the remainder is sent after
 							// the loop.
 							if (i % 980 == 0)
 							{
-                                EventFeed returnFeed = (EventFeed)service.Batch(batchRequest, new Uri(feed.Batch));
-
-                                AtomEntryCollection entrycol = batchRequest.Entries;
+                                service.Batch(batchRequest, new Uri(feed.Batch));
 
                                 batchRequest.Entries.Clear();
 							}
@@ -503,8 +480,8 @@ b = System.DateTime.Now;
                 // Convert.ToDateTime.
                 string hour = string.Format("{0:D2}", int.Parse(t.Substring(9, 2)));
 				string minute = string.Format("{0:D2}", t.Substring(11, 2));
-                string timeStr = year.ToString() + "-" + month.ToString() + "-" + day.ToString() + " " + hour.ToString() + ":" + minute.ToString();
-				time2 = Convert.ToDateTime(timeStr.ToString()).AddHours(0);
+                string timeStr = year + "-" + month + "-" + day + " " + hour + ":" + minute;
+				time2 = Convert.ToDateTime(timeStr).AddHours(0);
 			}
 			else
 			{
@@ -513,8 +490,8 @@ b = System.DateTime.Now;
 					string year = string.Format("{0:D4}", t.Substring(0, 4));
 					string month = string.Format("{0:D2}", t.Substring(4, 2));
 					string day = string.Format("{0:D2}", t.Substring(6, 2));
-                    string timeStr = year.ToString() + "-" + month.ToString() + "-" + day.ToString();
-					time2 = Convert.ToDateTime(timeStr.ToString());
+                    string timeStr = year + "-" + month + "-" + day;
+					time2 = Convert.ToDateTime(timeStr);
 
 				}
 			}
@@ -553,9 +530,7 @@ b = System.DateTime.Now;
             bool flagcontent = false;
 
             List<EventEntry> eventEntryList1 = new List<EventEntry>();
-            List<CanlendarEvents> ddListEvent = new List<CanlendarEvents>();
 
-			List<EventEntry> alldayEvents = new List<EventEntry>();
             if (File.Exists(alldayFile))
             {
                 StreamReader streamReader = null;
@@ -632,7 +607,6 @@ b = System.DateTime.Now;
 				AtomFeed batchRequestExist = new AtomFeed(existfeed);
 
 				batchRequestExist.Entries.Clear();
-				List<EventEntry> listOfExist = new List<EventEntry>();
 				EventEntry[] entryArray = eventEntryList1.ToArray();
 
 				for (int j = 0; j < entryArray.Length; j++)
@@ -640,7 +614,6 @@ b = System.DateTime.Now;
 					entryArray[j].BatchData = new GDataBatchEntryData("batysd" + j, GDataBatchOperationType.insert);
 
 					batchRequestExist.Entries.Add(entryArray[j]);
-					listOfExist.Add(entryArray[j]);
 
 					// j starts at 0, and 0 % 980 is 0. So the first all-day entry is sent in a
 					// batch of its own, and after that a batch is sent at j = 980, 1960, and so
@@ -650,7 +623,7 @@ b = System.DateTime.Now;
 					{
 						try
 						{
-							EventFeed returnFeedOfExist = (EventFeed)service.Batch(batchRequestExist, new Uri(existfeed.Batch));
+							service.Batch(batchRequestExist, new Uri(existfeed.Batch));
 
 							batchRequestExist.Entries.Clear();
 						}
@@ -746,8 +719,6 @@ b = System.DateTime.Now;
         /// </summary>
         private List<EventEntry> getAllEvents(string selectCase,string updateAftersystemtime)
         {
-            DateTime before = System.DateTime.Now;
-
             EventQuery eventQuery = new EventQuery();
             
             eventQuery.Uri = new Uri("https://www.google.com/calendar/feeds/default/private/full");
@@ -1061,9 +1032,6 @@ b = System.DateTime.Now;
                                                         }
                                                     }
                                                 }
-                                                DateTime r = System.DateTime.Now;
-
-                                                TimeSpan need3 = r - before;
                                                 return needEvents;
                                             }
                                             else
@@ -1155,18 +1123,17 @@ b = System.DateTime.Now;
 			// The components are formatted as stored, with no time-zone conversion, and "Z" is
 			// appended. For example, 9:05:07 gives "…T090507Z". The year is not padded, so years
 			// below 1000 give fewer than four digits.
-			DateTime time2 = dts;
-			int year = time2.Year;
+			int year = dts.Year;
 
-			string month = time2.Month.ToString().PadLeft(2, '0');
+			string month = dts.Month.ToString().PadLeft(2, '0');
 
-			string day = time2.Day.ToString().PadLeft(2, '0');
+			string day = dts.Day.ToString().PadLeft(2, '0');
 
-			string hour = time2.Hour.ToString().PadLeft(2, '0');
+			string hour = dts.Hour.ToString().PadLeft(2, '0');
 
-			string minute = time2.Minute.ToString().PadLeft(2, '0');
+			string minute = dts.Minute.ToString().PadLeft(2, '0');
 
-			string second = time2.Second.ToString().PadLeft(2, '0');
+			string second = dts.Second.ToString().PadLeft(2, '0');
 
 
 			return year + month + day + "T" + hour + minute + second + "Z";
@@ -1228,7 +1195,7 @@ b = System.DateTime.Now;
 				// This test helper batches query operations in groups of 900.
 				if (i % 900 == 0)
 				{
-					EventFeed returnFeed = (EventFeed)service.Batch(batchRequest, new Uri(feed.Batch));
+					service.Batch(batchRequest, new Uri(feed.Batch));
 
 					batchRequest.Entries.Clear();
 				}
@@ -1243,14 +1210,10 @@ b = System.DateTime.Now;
 		/// </summary>
 		void getEvents1()
 		{
-			DateTime before = System.DateTime.Now;
-
 			EventQuery eventQuery = new EventQuery("https://www.google.com/calendar/feeds/default/private/full");
 
 			eventQuery.ExtraParameters = "showdeleted=true&showhidden=false&max-results=100000";
 			EventFeed feed = service.Query(eventQuery);
-
-			AtomFeed batchRequest = new AtomFeed(feed);
 
 
 			List<EventEntry> entryList = new List<EventEntry>();
@@ -1260,23 +1223,16 @@ b = System.DateTime.Now;
 				entryList.Add(ee);
 
 			}
-
-
-			DateTime after = System.DateTime.Now;
 		}
 		/// <summary>
 		/// 从服务器获取全部事件
 		/// </summary>
 		void getEvents2()
 		{
-			DateTime before = System.DateTime.Now;
-
 			EventQuery eventQuery = new EventQuery("https://www.google.com/calendar/feeds/default/private/full");
 
 			eventQuery.ExtraParameters = "showdeleted=true&showhidden=false&max-results=100000";
 			EventFeed feed = service.Query(eventQuery);
-
-			AtomFeed batchRequest = new AtomFeed(feed);
 
 
 			// The array has a fixed size, so a feed with more than 100000 entries would overflow
@@ -1290,9 +1246,6 @@ b = System.DateTime.Now;
 				countarray++;
 
 			}
-
-
-			DateTime after = System.DateTime.Now;
 		}
 
 
@@ -1312,17 +1265,12 @@ b = System.DateTime.Now;
 			this.service = loginIn();
 			foreach (string eventID in ListEventID)
 			{
-
-                DateTime queryStart = new DateTime();
-
-				queryStart = System.DateTime.Now;
 				EventQuery eventQuery = new EventQuery("https://www.google.com/calendar/feeds/default/private/full/" + eventID);
 
 				EventFeed feed = null;
 				try
 				{
 					feed = service.Query(eventQuery);
-					DateTime p = System.DateTime.Now;
 
 					if (feed.Entries[0] != null)
 					{

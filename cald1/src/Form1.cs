@@ -25,7 +25,7 @@ namespace cald1
 
         public string myGmail = string.Empty;
         public List<EventEntry> eventEntryList = new List<EventEntry>();  //the list for syning
-        public static bool flag = false;
+        public static bool isFirstSync = false;
         public DateTime sysTime;
         public List<EventEntry> alldayEvents = new List<EventEntry>();   //the list for all day event
         public List<EventEntry> commomEvents = new List<EventEntry>();
@@ -76,27 +76,26 @@ namespace cald1
                 // before the first "|", the timestamp sits between the first and second "|", and
                 // deltime follows the second.
                 string path = aLine.Substring(0, aLine.IndexOf("|"));
-                int p_LastIndexOf = aLine.LastIndexOf("|");                                        //The last index of "|"
-                string weekandTime = aLine.Substring(aLine.IndexOf("|") + 1).Trim();
+                string syncTime = aLine.Substring(aLine.IndexOf("|") + 1).Trim();
                     
-                  string[] weekandTimes = weekandTime.Split('|');
-                  weekandTime = weekandTimes[0];
-                  deltime = weekandTimes[1];
-                  // This fixed timestamp is the marker value for which the static flag is set.
-                  if (weekandTime.Equals("19001201120000"))
+                  string[] timeAndDeltime = syncTime.Split('|');
+                  syncTime = timeAndDeltime[0];
+                  deltime = timeAndDeltime[1];
+                  // This fixed timestamp is the marker value of a first sync.
+                  if (syncTime.Equals("19001201120000"))
                   {
-                      flag = true;
+                      isFirstSync = true;
                   }
                 // get the path
                 aLine = path;
 
                 // get the Globaltime
-                int iYear = Convert.ToInt32(weekandTime.Substring(0,4));
-                int iMonth = Convert.ToInt32(weekandTime.Substring(4, 2));
-                int iDay = Convert.ToInt32(weekandTime.Substring(6, 2));
-                int iHour = Convert.ToInt32(weekandTime.Substring(8, 2));
-                int iMinute = Convert.ToInt32(weekandTime.Substring(10,2));
-                int iSecond = Convert.ToInt32(weekandTime.Substring(12, 2));
+                int iYear = Convert.ToInt32(syncTime.Substring(0,4));
+                int iMonth = Convert.ToInt32(syncTime.Substring(4, 2));
+                int iDay = Convert.ToInt32(syncTime.Substring(6, 2));
+                int iHour = Convert.ToInt32(syncTime.Substring(8, 2));
+                int iMinute = Convert.ToInt32(syncTime.Substring(10,2));
+                int iSecond = Convert.ToInt32(syncTime.Substring(12, 2));
                 sysTime = new DateTime(iYear, iMonth, iDay, iHour, iMinute,iSecond);
 
                 // combine file path in PC
@@ -192,10 +191,6 @@ namespace cald1
         /// <returns>ps</returns>
         private List<EventEntry> getAllEvents(string selectCase, string updateAftersystemtime)
         {
-            DateTime startTime;
-            DateTime endTime;
-            TimeSpan spandTime;
-            startTime = System.DateTime.Now;
             EventQuery myQuery = new EventQuery();
 
             // set url
@@ -474,8 +469,6 @@ namespace cald1
                         }
                     }
                 }
-                endTime = System.DateTime.Now;
-                spandTime = endTime - startTime;//the time span
                 return list;
             }
             else
@@ -487,34 +480,24 @@ namespace cald1
         /// </summary>
         public void downLoadAllEvents() 
         {
-            DateTime startTime = new DateTime();
-            DateTime endTime = new DateTime();
-            endTime = startTime;                     
-            startTime = System.DateTime.Now;
             List<EventEntry> eventEntryList = new List<EventEntry>();
             List<EventEntry> ExistallDayEvents = new List<EventEntry>();
             // get existing timed events
 
             eventEntryList = getAllEvents("existcommon", "Q");// select qualified events
-            endTime = System.DateTime.Now;
 
             // enrich the content
             StringBuilder stringBuilder = new StringBuilder();
-            startTime = System.DateTime.Now;
             // write event into file
             foreach (EventEntry ee in eventEntryList)
             {
                 stringBuilder.Append(writeVCS(ee, false, false));              // write event
                 
             }
-            endTime = System.DateTime.Now;
-            startTime = System.DateTime.Now;
             // get existing events every day and merge
             ExistallDayEvents = Merge(getAllEvents("existfullday", "Q"));    // merge all day events which have things to sync.
 
-            endTime = System.DateTime.Now;
             // enrich the content
-            startTime = System.DateTime.Now;
             foreach (EventEntry ee in ExistallDayEvents)
             {
                 // Every merged all-day entry is written with this same title. Merge relies on this
@@ -524,7 +507,6 @@ namespace cald1
                 // write event
                 stringBuilder.Append(writeVCS(ee, false, true));                // write full day event
             }
-            endTime = System.DateTime.Now;
 
             // path
             string vcfPath = folderPath + "calendard1.vcs";
@@ -545,15 +527,13 @@ namespace cald1
         /// <returns></returns>
         public string serverTime(System.DateTime dts)
         {
-            DateTime tTemp = dts;
+            int Year = dts.Year;
+            String Month = dts.Month.ToString().PadLeft(2, '0');
+            String Day = dts.Day.ToString().PadLeft(2, '0');
 
-            int Year = tTemp.Year;
-            String Month = tTemp.Month.ToString().PadLeft(2, '0');
-            String Day = tTemp.Day.ToString().PadLeft(2, '0');
-
-            String Hour = tTemp.Hour.ToString().PadLeft(2, '0');
-            String Minute = tTemp.Minute.ToString().PadLeft(2, '0');
-            String Second = tTemp.Second.ToString().PadLeft(2, '0');
+            String Hour = dts.Hour.ToString().PadLeft(2, '0');
+            String Minute = dts.Minute.ToString().PadLeft(2, '0');
+            String Second = dts.Second.ToString().PadLeft(2, '0');
 
             // Each field is printed exactly as stored, with "Z" appended and no conversion to UTC.
             // The time 09:03:04 on 2 January 2000 becomes "20000102T090304Z".
@@ -639,7 +619,7 @@ namespace cald1
             {
                 foreach (When eventTime in ee.Times)
                 {
-                    Boolean flag = false;                                           // whether merged into events or not
+                    Boolean isMerged = false;                                       // whether merged into events or not
                     foreach (EventEntry ee2 in mergedAllday)
                     {
                         foreach (When eventTime2 in ee2.Times)
@@ -654,7 +634,7 @@ namespace cald1
                                 // content.
                                 ee2.Content.Content = ee2.Content.Content +"\n"+prefix + ee.Content.Content;
                                 ee2.Content.Content = ee2.Content.Content.Replace("\\n", "\n");
-                                flag = true;
+                                isMerged = true;
                                 // This break exits only the inner loop over ee2's times; the
                                 // search then continues with the next kept entry, so a single
                                 // event can be appended to several kept entries that share its
@@ -663,13 +643,13 @@ namespace cald1
                             }
                         }
                     }
-                    if (!flag)
+                    if (!isMerged)
                     {
-                        string docuter = "全天安排";
+                        string mergedTitle = "全天安排";
                         // The first entry for a date gets its own title folded into its content,
                         // unless the title is the all-day title. Literal "\n" sequences become
                         // real line breaks.
-                        if (ee.Title.Text != docuter)
+                        if (ee.Title.Text != mergedTitle)
                         {
                             if (ee.Title.Text != string.Empty)
                                 ee.Content.Content = ee.Title.Text + ":" + ee.Content.Content.Replace("\\n", Environment.NewLine);

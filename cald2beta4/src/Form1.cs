@@ -33,7 +33,7 @@ namespace cald2beta4
         public List<EventEntry> ExistallDayEvents = new List<EventEntry>();
         public List<EventEntry> deletealldayevents = new List<EventEntry>();
         public List<EventEntry> tempalldayevents = new List<EventEntry>();
-        public static bool flag = false;
+        public static bool isFirstSync = false;
         public string deltime = string.Empty;
         public static DateTime queryStart = DateTime.MinValue;
         public List<string> delid = new List<string>();
@@ -48,41 +48,24 @@ namespace cald2beta4
         {
            
             InitializeComponent();
-            DateTime dtsart = new DateTime();
-            DateTime dtsend = new DateTime();
-            // getFilePath must run first, because it sets sysTime, deltime, flag and every file
-            // path that the later steps read.
+            // getFilePath must run first, because it sets sysTime, deltime, isFirstSync and every
+            // file path that the later steps read.
             getFilePath();
             service = loginIn();
-            dtsart = System.DateTime.Now;
             // deleteCanlendarEvent sets queryStart, which the later "delfulldayt" and "delcommont"
             // queries and getAllEvents(bool) use as their start time.
             deleteCanlendarEvent();
 
-            dtsend = System.DateTime.Now;
-            TimeSpan waste = dtsend - dtsart;
-            dtsart = System.DateTime.Now;
-            if (flag == false)
+            if (isFirstSync == false)
             {
                 deleteCE();
             }
-            dtsend = System.DateTime.Now;
-            waste = dtsend - dtsart;
-            dtsart = System.DateTime.Now;
             readCalenderAndUpdate();
-            dtsend = System.DateTime.Now;
-            waste = dtsend - dtsart;
             // merge runs after the timed events are uploaded and before local all-day events are
             // read, so the all-day comparison sees entries already merged under the fixed title.
             merge();
-            dtsart = System.DateTime.Now;
             readAlldayCalendar20111029();
-            dtsend = System.DateTime.Now;
-            waste = dtsend - dtsart;
-            dtsart = System.DateTime.Now;
             readAllCalendarandDownLoadBeta3();
-            dtsend = System.DateTime.Now;
-            waste = dtsend - dtsart;
             // After the hide the process kills itself, so nothing after the constructor, including
             // the form's Dispose, ever runs.
             this.Hide();
@@ -102,7 +85,6 @@ namespace cald2beta4
                    // The first line of the log is read as "folder|timestamp|deltime"; the text
                    // before the first '|' is the folder where all later files are looked for.
                    string pt = line.Substring(0, line.IndexOf("|"));
-                   int ee = line.LastIndexOf("|");
                    string st = line.Substring(line.IndexOf("|") + 1).Trim();
                    string[] sst = st.Split('|');
                    // The timestamp must be 14 digits, yyyyMMddHHmmss, e.g. "20110905143000" gives
@@ -110,11 +92,11 @@ namespace cald2beta4
                    // catch then leaves the default paths and a zero sysTime.
                    st = sst[0];
                    deltime = sst[1];
-                   // This exact value sets the static flag, which skips deleteCE and changes how
+                   // This exact value marks a first sync, which skips deleteCE and changes how
                    // getAllEvents(bool) and the download step behave.
                    if (st.Equals("19001201120000"))
                    {
-                       flag = true;
+                       isFirstSync = true;
                    }
 
                    line = pt;
@@ -248,7 +230,6 @@ namespace cald2beta4
 
             EventFeed feed = service.Query(query);
             int i = 0;
-            List<EventEntry> list = new List<EventEntry>();
             AtomFeed batchFeed = new AtomFeed(feed);
             foreach (EventEntry entry in feed.Entries)
             {
@@ -260,10 +241,9 @@ namespace cald2beta4
                     // not every 980.
                     entry.BatchData = new GDataBatchEntryData("delete" + i++, GDataBatchOperationType.delete);
                     batchFeed.Entries.Add(entry);
-                    list.Add(entry);
                     if (i % 980 == 0)
                     {
-                        EventFeed ress = (EventFeed)service.Batch(batchFeed, new Uri(feed.Batch));
+                        service.Batch(batchFeed, new Uri(feed.Batch));
 
                         batchFeed.Entries.Clear();
                     }
@@ -280,8 +260,8 @@ namespace cald2beta4
 
 
         /// <summary>
-        /// Clears and refills the shared lists; when flag is false, non-recurring entries are also
-        /// split into all-day (existing or canceled) and timed lists.
+        /// Clears and refills the shared lists; when isFirstSync is false, non-recurring entries
+        /// are also split into all-day (existing or canceled) and timed lists.
         /// </summary>
         private List<EventEntry> getAllEvents(bool showDeleted)
         {
@@ -305,7 +285,7 @@ namespace cald2beta4
             query.StartDate = sysTime;
             query.StartTime = queryStart;
             EventFeed feed = service.Query(query);
-            if (!flag)
+            if (!isFirstSync)
             {
                 foreach (EventEntry entry in feed.Entries)
                 {
@@ -319,9 +299,9 @@ namespace cald2beta4
                             if (w.AllDay)
                             {
                                 alldayEvents.Add(entry);
-                                // Status is cast to SimpleElement and compared with the canceled
-                                // URI; only entries that differ go to the existing list.
-                                if (((SimpleElement)entry.Status).Value != "http://schemas.google.com/g/2005#event.canceled")
+                                // Status is compared with the canceled URI; only entries that
+                                // differ go to the existing list.
+                                if (entry.Status.Value != "http://schemas.google.com/g/2005#event.canceled")
                                 {
                                     ExistallDayEvents.Add(entry);
 
@@ -358,7 +338,6 @@ namespace cald2beta4
         /// </summary>
         private List<EventEntry> getAllEvents(string selectCase, string updateAftersystemtime)
         {
-            DateTime dtsart = System.DateTime.Now;
             EventQuery query = new EventQuery();
             query.Uri = new Uri("https://www.google.com/calendar/feeds/default/private/full");
             List<EventEntry> list = new List<EventEntry>();
@@ -440,7 +419,7 @@ namespace cald2beta4
                     {
                         if (w.AllDay)
                         {
-                            if (((SimpleElement)entry.Status).Value != "http://schemas.google.com/g/2005#event.canceled")
+                            if (entry.Status.Value != "http://schemas.google.com/g/2005#event.canceled")
                                 list.Add(entry);
                             break;
                         }
@@ -467,7 +446,7 @@ namespace cald2beta4
                     {
                         if (w.AllDay)
                         {
-                            if (((SimpleElement)entry.Status).Value == "http://schemas.google.com/g/2005#event.canceled")
+                            if (entry.Status.Value == "http://schemas.google.com/g/2005#event.canceled")
                                 list.Add(entry);
                         }
                     }
@@ -496,7 +475,7 @@ namespace cald2beta4
                     {
                         if (w.AllDay)
                         {
-                            if (((SimpleElement)entry.Status).Value == "http://schemas.google.com/g/2005#event.canceled")
+                            if (entry.Status.Value == "http://schemas.google.com/g/2005#event.canceled")
                                 list.Add(entry);
                             break;
                         }
@@ -549,7 +528,7 @@ namespace cald2beta4
                     {
                         if (!w.AllDay)
                         {
-                            if (((SimpleElement)entry.Status).Value == "http://schemas.google.com/g/2005#event.canceled")
+                            if (entry.Status.Value == "http://schemas.google.com/g/2005#event.canceled")
                                 list.Add(entry);
 
                         }
@@ -577,7 +556,7 @@ namespace cald2beta4
                     {
                         if (!w.AllDay)
                         {
-                            if (((SimpleElement)entry.Status).Value == "http://schemas.google.com/g/2005#event.canceled")
+                            if (entry.Status.Value == "http://schemas.google.com/g/2005#event.canceled")
                                 list.Add(entry);
                             break;
 
@@ -606,15 +585,13 @@ namespace cald2beta4
                     {
                         if (!w.AllDay)
                         {
-                            if (((SimpleElement)entry.Status).Value != "http://schemas.google.com/g/2005#event.canceled")
+                            if (entry.Status.Value != "http://schemas.google.com/g/2005#event.canceled")
                                 list.Add(entry);
                             break;
                         }
                     }
 
                 }
-                DateTime dtsend = System.DateTime.Now;
-                TimeSpan waste = dtsend - dtsart;
                 return list;
             }
             else
@@ -627,7 +604,6 @@ namespace cald2beta4
         private void deleteCE()
         {
             StreamReader sr = null;
-            string str = string.Empty;
             string line = string.Empty;
             List<EventEntry> alleventlist = new List<EventEntry>();
             if (File.Exists(deletevcf))
@@ -725,9 +701,9 @@ namespace cald2beta4
                 // Seconds and any trailing zone letter are dropped; only year to minute are used.
                 string calendarTimeHour = string.Format("{0:D2}", int.Parse( time.Substring(9, 2)));
                 string calendarTimeMinute = string.Format("{0:D2}", time.Substring(11, 2));
-                string calendarTimeSecond = calendarTimeYear + "-" + calendarTimeMonth + "-" + calendarTimeDay + " " +
+                string calendarTimeText = calendarTimeYear + "-" + calendarTimeMonth + "-" + calendarTimeDay + " " +
                                       calendarTimeHour + ":" + calendarTimeMinute ;
-                dt = Convert.ToDateTime(calendarTimeSecond.ToString()).AddHours(0);
+                dt = Convert.ToDateTime(calendarTimeText).AddHours(0);
             }
             else
                 if (time.Length >= 8 && time.Length < 15)
@@ -735,8 +711,8 @@ namespace cald2beta4
                     string calendarTimeYear = string.Format("{0:D4}", time.Substring(0, 4));
                     string calendarTimeMonth = string.Format("{0:D2}", time.Substring(4, 2));
                     string calendarTimeDay = string.Format("{0:D2}", time.Substring(6, 2));
-                    string calendarTimeSecond = calendarTimeYear + "-" + calendarTimeMonth + "-" + calendarTimeDay;
-                    dt = Convert.ToDateTime(calendarTimeSecond.ToString());
+                    string calendarTimeText = calendarTimeYear + "-" + calendarTimeMonth + "-" + calendarTimeDay;
+                    dt = Convert.ToDateTime(calendarTimeText);
                 }
 
             return dt;
@@ -818,7 +794,6 @@ namespace cald2beta4
             string gid = string.Empty;
             CanlendarEvents events = null;
             List<EventEntry> alleventList = new List<EventEntry>();
-            List<CanlendarEvents> list = new List<CanlendarEvents>();
             if (File.Exists(filePath))
             {
                 EventQuery query = new EventQuery("https://www.google.com/calendar/feeds/default/private/full");
@@ -932,19 +907,17 @@ namespace cald2beta4
 
                     int i = 0;
                     AtomFeed atomfeed = new AtomFeed(feed);
-                    List<EventEntry> r = new List<EventEntry>();
                     foreach (EventEntry tempEvent in alleventList)
                     {
                         i++;
                         atomfeed.Entries.Add(tempEvent);
                         tempEvent.BatchData = new GDataBatchEntryData("h" + i + "dfadfadfdf", GDataBatchOperationType.insert);
-                        r.Add(tempEvent);
 
                         // i is raised before this test, so flushes happen after entry 980, 1960,
                         // and so on.
                         if (i % 980 == 0)
                         {
-                            EventFeed batchResult = (EventFeed)service.Batch(atomfeed, new Uri(feed.Batch));
+                            service.Batch(atomfeed, new Uri(feed.Batch));
                             atomfeed.Entries.Clear();
                         }
                     }
@@ -1045,10 +1018,10 @@ namespace cald2beta4
                     }
                 }
             }
-            bool isId = false;
+            bool isMerged = false;
             foreach (EventExist qq in haveMerged)
             {
-                isId = false;
+                isMerged = false;
                 if (qq.has)
                 {
                     foreach (EventEntry cc in wantTomergeEvents)
@@ -1062,12 +1035,12 @@ namespace cald2beta4
                             string next = qq.ee.Title.Text == "全天安排" ? "" : qq.ee.Title.Text + ":";
                             cc.Content.Content = first + cc.Content.Content.Replace("\\n", "\n") + "\n" + next + qq.ee.Content.Content.Replace("\\n", "\n");
                             cc.Title.Text = "全天安排";
-                            isId = true;
+                            isMerged = true;
                             break;
                         }
 
                     }
-                    if (!isId)
+                    if (!isMerged)
                     {
                         wantTomergeEvents.Add(qq.ee);
                     }
@@ -1095,21 +1068,21 @@ namespace cald2beta4
             delequery.ExtraParameters = "showdeleted=true&showhidden=true&max-results=50000";
             EventFeed delefeed = service.Query(delequery);
 
-            AtomFeed dghh = new AtomFeed(delefeed);
+            AtomFeed deleteBatch = new AtomFeed(delefeed);
             // This first call sends an empty batch.
-            service.Batch(dghh, new Uri(delefeed.Batch));
+            service.Batch(deleteBatch, new Uri(delefeed.Batch));
             int i = 0;
             foreach (EventEntry ee in delEntry)
             {
                 i++;
                 ee.BatchData = new GDataBatchEntryData("wand" + i, GDataBatchOperationType.delete);
-                dghh.Entries.Add(ee);
+                deleteBatch.Entries.Add(ee);
                 if (i % 980 == 0)
                 {
                     try
                     {
-                        service.Batch(dghh, new Uri(delefeed.Batch));
-                        dghh.Entries.Clear();
+                        service.Batch(deleteBatch, new Uri(delefeed.Batch));
+                        deleteBatch.Entries.Clear();
                     }
                     catch
                     {
@@ -1119,10 +1092,10 @@ namespace cald2beta4
 
             }
             int z = 0;
-            if (dghh.Entries.Count != 0)
+            if (deleteBatch.Entries.Count != 0)
             {
-                service.Batch(dghh, new Uri(delefeed.Batch));
-                dghh.Entries.Clear();
+                service.Batch(deleteBatch, new Uri(delefeed.Batch));
+                deleteBatch.Entries.Clear();
             }
             EventQuery addquery = new EventQuery("https://www.google.com/calendar/feeds/default/private/full");
             addquery.ExtraParameters = "showdeleted=true&showhidden=true&max-results=50000";
@@ -1130,23 +1103,23 @@ namespace cald2beta4
 
             // The insert feed is built from the delete query's feed, while batches are posted to
             // the add feed's batch URI.
-            AtomFeed fff = new AtomFeed(delefeed);
-            service.Batch(fff, new Uri(addfeed.Batch));
+            AtomFeed insertBatch = new AtomFeed(delefeed);
+            service.Batch(insertBatch, new Uri(addfeed.Batch));
 
             foreach (EventEntry ee in newEntry)
             {
                 // revalue copies only the last When, title and content, so the insert carries no
                 // id or edit link of the deleted original.
-                EventEntry tt = revalue(ee);
+                EventEntry copy = revalue(ee);
                 z++;
-                tt.BatchData = new GDataBatchEntryData(GDataBatchOperationType.insert);
-                fff.Entries.Add(tt);
+                copy.BatchData = new GDataBatchEntryData(GDataBatchOperationType.insert);
+                insertBatch.Entries.Add(copy);
                 if (z % 980 == 0)
                 {
                     try
                     {
-                        service.Batch(fff, new Uri(addfeed.Batch));
-                        fff.Entries.Clear();
+                        service.Batch(insertBatch, new Uri(addfeed.Batch));
+                        insertBatch.Entries.Clear();
                     }
                     catch
                     {
@@ -1154,10 +1127,10 @@ namespace cald2beta4
                 }
 
             }
-            if (fff.Entries.Count != 0)
+            if (insertBatch.Entries.Count != 0)
             {
-                service.Batch(fff, new Uri(addfeed.Batch));
-                fff.Entries.Clear();
+                service.Batch(insertBatch, new Uri(addfeed.Batch));
+                insertBatch.Entries.Clear();
             }
         }
 
@@ -1257,20 +1230,18 @@ namespace cald2beta4
 
                 AtomFeed atomfeed = new AtomFeed(feed);
                 atomfeed.Entries.Clear();
-                List<EventEntry> xxx = new List<EventEntry>();
-                EventEntry[] sss = notAccepted.ToArray();
-                for (int h = 0; h < sss.Length; h++)
+                EventEntry[] entries = notAccepted.ToArray();
+                for (int h = 0; h < entries.Length; h++)
                 {
-                    sss[h].BatchData = new GDataBatchEntryData("batysd" + h, GDataBatchOperationType.insert);
-                    atomfeed.Entries.Add(sss[h]);
-                    xxx.Add(sss[h]);
+                    entries[h].BatchData = new GDataBatchEntryData("batysd" + h, GDataBatchOperationType.insert);
+                    atomfeed.Entries.Add(entries[h]);
                     // h starts at 0, so the first entry is sent on its own before later groups of
                     // 980.
                     if (h % 980 == 0)
                     {
                         try
                         {
-                            EventFeed rrr = (EventFeed)service.Batch(atomfeed, new Uri(feed.Batch));
+                            service.Batch(atomfeed, new Uri(feed.Batch));
                             atomfeed.Entries.Clear();
                         }
                         catch
@@ -1318,9 +1289,9 @@ namespace cald2beta4
                     {
 
                         bool match = false;
-                        foreach (EventEntry ttt in tempallday)
+                        foreach (EventEntry kept in tempallday)
                         {
-                            foreach (When te in ttt.Times)
+                            foreach (When te in kept.Times)
                             {
                                 if (te.StartTime == w.StartTime)
                                 {
@@ -1334,8 +1305,8 @@ namespace cald2beta4
                                         // The title with a trailing ':' is prefixed to its content
                                         // when appended to the day's first entry.
                                         entry.Title.Text = entry.Title.Text + ":";
-                                        ttt.Content.Content = ttt.Content.Content + "\n" + entry.Title.Text + entry.Content.Content;
-                                        ttt.Content.Content = ttt.Content.Content.Replace("\\n", "\n");
+                                        kept.Content.Content = kept.Content.Content + "\n" + entry.Title.Text + entry.Content.Content;
+                                        kept.Content.Content = kept.Content.Content.Replace("\\n", "\n");
                                         match = true;
                                         break;
                                     }
@@ -1346,8 +1317,8 @@ namespace cald2beta4
                         // value.
                         if (!match)
                         {
-                            string xsb = "全天安排";
-                            if (entry.Title.Text != xsb)
+                            string mergedTitle = "全天安排";
+                            if (entry.Title.Text != mergedTitle)
                             {
                                 if (entry.Title.Text != string.Empty)
                                     entry.Content.Content = entry.Title.Text + ":" + entry.Content.Content.Replace("\\n", Environment.NewLine);
@@ -1370,44 +1341,44 @@ namespace cald2beta4
                     }
                 }
             }
-            AtomFeed dghh = new AtomFeed(delefeed);
-            service.Batch(dghh, new Uri(delefeed.Batch));
-            EventEntry[] xx = deleteallday.ToArray();
-            for (int i = 0; i < xx.Length; i++)
+            AtomFeed deleteBatch = new AtomFeed(delefeed);
+            service.Batch(deleteBatch, new Uri(delefeed.Batch));
+            EventEntry[] toDelete = deleteallday.ToArray();
+            for (int i = 0; i < toDelete.Length; i++)
             {
 
 
 
-                xx[i].BatchData = new GDataBatchEntryData("de" + i, GDataBatchOperationType.delete);
-                dghh.Entries.Add(xx[i]);
+                toDelete[i].BatchData = new GDataBatchEntryData("de" + i, GDataBatchOperationType.delete);
+                deleteBatch.Entries.Add(toDelete[i]);
                 if (i % 980 == 0)
                 {
                     try
                     {
-                        service.Batch(dghh, new Uri(delefeed.Batch));
-                        dghh.Entries.Clear();
+                        service.Batch(deleteBatch, new Uri(delefeed.Batch));
+                        deleteBatch.Entries.Clear();
                     }
                     catch
                     {
                     }
                 }
             }
-            if (dghh.Entries.Count != 0) service.Batch(dghh, new Uri(delefeed.Batch));
-            AtomFeed fff = new AtomFeed(delefeed);
-            EventEntry[] nnn = tempallday.ToArray();
-            for (int i = 0; i < nnn.Length; i++)
+            if (deleteBatch.Entries.Count != 0) service.Batch(deleteBatch, new Uri(delefeed.Batch));
+            AtomFeed insertBatch = new AtomFeed(delefeed);
+            EventEntry[] mergedEntries = tempallday.ToArray();
+            for (int i = 0; i < mergedEntries.Length; i++)
             {
-                nnn[i].Title.Text = "全天安排";
-                EventEntry xas = revalue(nnn[i]);
-                xas.BatchData = new GDataBatchEntryData("addin" + i, GDataBatchOperationType.insert);
-                fff.Entries.Add(xas);
+                mergedEntries[i].Title.Text = "全天安排";
+                EventEntry copy = revalue(mergedEntries[i]);
+                copy.BatchData = new GDataBatchEntryData("addin" + i, GDataBatchOperationType.insert);
+                insertBatch.Entries.Add(copy);
                 if (i % 980 == 0)
                 {
-                    EventFeed sss = (EventFeed)service.Batch(fff, new Uri(delefeed.Batch));
-                    fff.Entries.Clear();
+                    service.Batch(insertBatch, new Uri(delefeed.Batch));
+                    insertBatch.Entries.Clear();
                 }
             }
-            if (fff.Entries.Count != 0) service.Batch(fff, new Uri(delefeed.Batch));
+            if (insertBatch.Entries.Count != 0) service.Batch(insertBatch, new Uri(delefeed.Batch));
         }
 
         /// <summary>
@@ -1432,9 +1403,9 @@ namespace cald2beta4
                     {
 
                         bool match = false;
-                        foreach (EventEntry ttt in tempallday)
+                        foreach (EventEntry kept in tempallday)
                         {
-                            foreach (When te in ttt.Times)
+                            foreach (When te in kept.Times)
                             {
                                 if (te.StartTime == w.StartTime)
                                 {
@@ -1442,8 +1413,8 @@ namespace cald2beta4
                                         entry.Title.Text = "";
                                     else
                                         entry.Title.Text = entry.Title.Text + ":";
-                                    ttt.Content.Content = ttt.Content.Content + "\n" + entry.Title.Text + entry.Content.Content;
-                                    ttt.Content.Content = ttt.Content.Content.Replace("\\n", "\n");
+                                    kept.Content.Content = kept.Content.Content + "\n" + entry.Title.Text + entry.Content.Content;
+                                    kept.Content.Content = kept.Content.Content.Replace("\\n", "\n");
                                     match = true;
                                     break;
                                 }
@@ -1451,8 +1422,8 @@ namespace cald2beta4
                         }
                         if (!match)
                         {
-                            string xsb = "全天安排";
-                            if (entry.Title.Text != xsb)
+                            string mergedTitle = "全天安排";
+                            if (entry.Title.Text != mergedTitle)
                             {
                                 if (entry.Title.Text != string.Empty)
                                     entry.Content.Content = entry.Title.Text + ":" + entry.Content.Content.Replace("\\n", Environment.NewLine);
@@ -1473,43 +1444,43 @@ namespace cald2beta4
                     }
                 }
             }
-            AtomFeed dghh = new AtomFeed(delefeed);
-            service.Batch(dghh, new Uri(delefeed.Batch));
-            EventEntry[] xx = deleteallday.ToArray();
-            for (int i = 0; i < xx.Length; i++)
+            AtomFeed deleteBatch = new AtomFeed(delefeed);
+            service.Batch(deleteBatch, new Uri(delefeed.Batch));
+            EventEntry[] toDelete = deleteallday.ToArray();
+            for (int i = 0; i < toDelete.Length; i++)
             {
 
-                xx[i].BatchData = new GDataBatchEntryData("de" + i, GDataBatchOperationType.delete);
-                dghh.Entries.Add(xx[i]);
+                toDelete[i].BatchData = new GDataBatchEntryData("de" + i, GDataBatchOperationType.delete);
+                deleteBatch.Entries.Add(toDelete[i]);
                 if (i % 980 == 0)
                 {
                     try
                     {
-                        service.Batch(dghh, new Uri(delefeed.Batch));
-                        dghh.Entries.Clear();
+                        service.Batch(deleteBatch, new Uri(delefeed.Batch));
+                        deleteBatch.Entries.Clear();
                     }
                     catch
                     {
                     }
                 }
             }
-            if (dghh.Entries.Count != 0) service.Batch(dghh, new Uri(delefeed.Batch));
-            AtomFeed fff = new AtomFeed(delefeed);
-            EventEntry[] nnn = tempallday.ToArray();
-            for (int i = 0; i < nnn.Length; i++)
+            if (deleteBatch.Entries.Count != 0) service.Batch(deleteBatch, new Uri(delefeed.Batch));
+            AtomFeed insertBatch = new AtomFeed(delefeed);
+            EventEntry[] mergedEntries = tempallday.ToArray();
+            for (int i = 0; i < mergedEntries.Length; i++)
             {
-                nnn[i].Title.Text = "全天安排";
-                EventEntry xas = revalue(nnn[i]);
-                xas.BatchData = new GDataBatchEntryData("addin" + i, GDataBatchOperationType.insert);
-                fff.Entries.Add(xas);
+                mergedEntries[i].Title.Text = "全天安排";
+                EventEntry copy = revalue(mergedEntries[i]);
+                copy.BatchData = new GDataBatchEntryData("addin" + i, GDataBatchOperationType.insert);
+                insertBatch.Entries.Add(copy);
                 if (i % 980 == 0)
                 {
-                    EventFeed sss = (EventFeed)service.Batch(fff, new Uri(delefeed.Batch));
-                    fff.Entries.Clear();
+                    service.Batch(insertBatch, new Uri(delefeed.Batch));
+                    insertBatch.Entries.Clear();
                 }
             }
-            if (fff.Entries.Count != 0) service.Batch(fff, new Uri(delefeed.Batch));
-            return nnn;
+            if (insertBatch.Entries.Count != 0) service.Batch(insertBatch, new Uri(delefeed.Batch));
+            return mergedEntries;
         }
 
 
@@ -1530,9 +1501,9 @@ namespace cald2beta4
                 {
 
                     bool match = false;
-                    foreach (EventEntry ttt in tempallday)
+                    foreach (EventEntry kept in tempallday)
                     {
-                        foreach (When te in ttt.Times)
+                        foreach (When te in kept.Times)
                         {
                             if ((te.StartTime == w.StartTime) && (te.EndTime == w.EndTime))
                             {
@@ -1540,8 +1511,8 @@ namespace cald2beta4
                                     entry.Title.Text = "";
                                 else
                                     entry.Title.Text = entry.Title.Text + ":";
-                                ttt.Content.Content = ttt.Content.Content + "\n" + entry.Title.Text + entry.Content.Content;
-                                ttt.Content.Content = ttt.Content.Content.Replace("\\n", "\n");
+                                kept.Content.Content = kept.Content.Content + "\n" + entry.Title.Text + entry.Content.Content;
+                                kept.Content.Content = kept.Content.Content.Replace("\\n", "\n");
                                 match = true;
                                 break;
                             }
@@ -1549,8 +1520,8 @@ namespace cald2beta4
                     }
                     if (!match)
                     {
-                        string xsb = "全天安排";
-                        if (entry.Title.Text != xsb)
+                        string mergedTitle = "全天安排";
+                        if (entry.Title.Text != mergedTitle)
                         {
                             if (entry.Title.Text != string.Empty)
                                 entry.Content.Content = entry.Title.Text + ":" + entry.Content.Content.Replace("\\n", Environment.NewLine);
@@ -1570,20 +1541,20 @@ namespace cald2beta4
 
                 }
             }
-            AtomFeed dghh = new AtomFeed(delefeed);
-            service.Batch(dghh, new Uri(delefeed.Batch));
-            EventEntry[] xx = deleteallday.ToArray();
-            for (int i = 0; i < xx.Length; i++)
+            AtomFeed deleteBatch = new AtomFeed(delefeed);
+            service.Batch(deleteBatch, new Uri(delefeed.Batch));
+            EventEntry[] toDelete = deleteallday.ToArray();
+            for (int i = 0; i < toDelete.Length; i++)
             {
 
-                xx[i].BatchData = new GDataBatchEntryData("de" + i, GDataBatchOperationType.delete);
-                dghh.Entries.Add(xx[i]);
+                toDelete[i].BatchData = new GDataBatchEntryData("de" + i, GDataBatchOperationType.delete);
+                deleteBatch.Entries.Add(toDelete[i]);
                 if (i % 980 == 0)
                 {
                     try
                     {
-                        service.Batch(dghh, new Uri(delefeed.Batch));
-                        dghh.Entries.Clear();
+                        service.Batch(deleteBatch, new Uri(delefeed.Batch));
+                        deleteBatch.Entries.Clear();
                     }
                     catch
                     {
@@ -1591,24 +1562,24 @@ namespace cald2beta4
                 }
             }
 
-            if (dghh.Entries.Count != 0) service.Batch(dghh, new Uri(delefeed.Batch));
-            AtomFeed fff = new AtomFeed(delefeed);
-            EventEntry[] nnn = tempallday.ToArray();
+            if (deleteBatch.Entries.Count != 0) service.Batch(deleteBatch, new Uri(delefeed.Batch));
+            AtomFeed insertBatch = new AtomFeed(delefeed);
+            EventEntry[] mergedEntries = tempallday.ToArray();
 
-            for (int i = 0; i < nnn.Length; i++)
+            for (int i = 0; i < mergedEntries.Length; i++)
             {
-                nnn[i].Title.Text = "全天安排";
-                EventEntry xas = revalue(nnn[i]);
-                xas.BatchData = new GDataBatchEntryData("addin" + i, GDataBatchOperationType.insert);
-                fff.Entries.Add(xas);
+                mergedEntries[i].Title.Text = "全天安排";
+                EventEntry copy = revalue(mergedEntries[i]);
+                copy.BatchData = new GDataBatchEntryData("addin" + i, GDataBatchOperationType.insert);
+                insertBatch.Entries.Add(copy);
                 if (i % 980 == 0)
                 {
-                    EventFeed sss = (EventFeed)service.Batch(fff, new Uri(delefeed.Batch));
-                    fff.Entries.Clear();
+                    service.Batch(insertBatch, new Uri(delefeed.Batch));
+                    insertBatch.Entries.Clear();
                 }
             }
-            if (fff.Entries.Count != 0) service.Batch(fff, new Uri(delefeed.Batch));
-            return nnn;
+            if (insertBatch.Entries.Count != 0) service.Batch(insertBatch, new Uri(delefeed.Batch));
+            return mergedEntries;
         }
 
         /// <summary>
@@ -1639,15 +1610,14 @@ namespace cald2beta4
         {
             EventEntry ev = new EventEntry();
             ev = giveValue(ce, isallday);
-            Uri fff = new Uri("https://www.google.com/calendar/feeds/default/private/full");
-            AtomEntry entry = service.Insert<EventEntry>(fff, ev);
-            return entry;
+            Uri feedUri = new Uri("https://www.google.com/calendar/feeds/default/private/full");
+            return service.Insert<EventEntry>(feedUri, ev);
         }
 
         public void InsetToServer(EventEntry ee)
         {
-            Uri fff = new Uri("https://www.google.com/calendar/feeds/default/private/full");
-            AtomEntry entry = service.Insert<EventEntry>(fff, ee);
+            Uri feedUri = new Uri("https://www.google.com/calendar/feeds/default/private/full");
+            service.Insert<EventEntry>(feedUri, ee);
         }
 
         /// <summary>
@@ -1696,14 +1666,12 @@ namespace cald2beta4
         public string serverTime(DateTime dts)
         {
 
-            DateTime context = dts;
-
-            int CalendarTimeYear = context.Year;
-            string CalendarTimeMonth = context.Month.ToString().PadLeft(2, '0');
-            string CalendarTimeDay = context.Day.ToString().PadLeft(2, '0');
-            string CalendarTimeHours = context.Hour.ToString().PadLeft(2, '0');
-            string CalendarTimeMinu = context.Minute.ToString().PadLeft(2, '0');
-            string CalendarTimeSeconds = context.Second.ToString().PadLeft(2, '0');
+            int CalendarTimeYear = dts.Year;
+            string CalendarTimeMonth = dts.Month.ToString().PadLeft(2, '0');
+            string CalendarTimeDay = dts.Day.ToString().PadLeft(2, '0');
+            string CalendarTimeHours = dts.Hour.ToString().PadLeft(2, '0');
+            string CalendarTimeMinu = dts.Minute.ToString().PadLeft(2, '0');
+            string CalendarTimeSeconds = dts.Second.ToString().PadLeft(2, '0');
             return CalendarTimeYear + CalendarTimeMonth + CalendarTimeDay + "T" + CalendarTimeHours
                 + CalendarTimeMinu + CalendarTimeSeconds + "Z";
 
@@ -1720,13 +1688,13 @@ namespace cald2beta4
             {
                 Directory.CreateDirectory(fname);
             }
-            FileStream a = File.Create(vcfName);
-            a.Dispose();
-            a.Close();
-            StreamWriter str3 = new StreamWriter(vcfName, false, Encoding.Unicode);
-            str3.Write(vcfContent.Replace("\n", Environment.NewLine));
-            str3.Dispose();
-            str3.Close();
+            FileStream fs = File.Create(vcfName);
+            fs.Dispose();
+            fs.Close();
+            StreamWriter sw = new StreamWriter(vcfName, false, Encoding.Unicode);
+            sw.Write(vcfContent.Replace("\n", Environment.NewLine));
+            sw.Dispose();
+            sw.Close();
         }
 
         #endregion
@@ -1751,7 +1719,7 @@ namespace cald2beta4
                         if (w.AllDay)
                         {
                             isAllDay = true;
-                            if (((SimpleElement)entry.Status).Value != "http://schemas.google.com/g/2005#event.canceled")
+                            if (entry.Status.Value != "http://schemas.google.com/g/2005#event.canceled")
                             {
                                 allDayEvents.Add(entry);
                             }
@@ -1764,11 +1732,11 @@ namespace cald2beta4
                     {
                         if (entry.Recurrence == null)
                         {
-                            if (((SimpleElement)entry.Status).Value == "http://schemas.google.com/g/2005#event.canceled")
+                            if (entry.Status.Value == "http://schemas.google.com/g/2005#event.canceled")
                             {
                                 deleteEvents.Add(entry);
                             }
-                            else if (((SimpleElement)entry.Status).Value == "http://schemas.google.com/g/2005#event.confirmed")
+                            else if (entry.Status.Value == "http://schemas.google.com/g/2005#event.confirmed")
                             {
                                 regularEvents.Add(entry);
                             }
@@ -1780,7 +1748,6 @@ namespace cald2beta4
             }
             StringBuilder delVcsb = new StringBuilder();
             StringBuilder vcsb = new StringBuilder();
-            StringBuilder changesb = new StringBuilder();
             foreach (EventEntry cee in deleteEvents)
             {
                 delVcsb.Append("|" + cee.EventId);
@@ -1843,8 +1810,7 @@ namespace cald2beta4
             // Output names end in 'd' so they do not overwrite the input files read earlier in
             // this run.
             string filePathName = folderPath + @"calendard.vcs";
-            string sb = folderPath + @"finishd.txt";
-            StringBuilder sbb = new StringBuilder();
+            string doneFile = folderPath + @"finishd.txt";
             string filePathName2 = folderPath + @"changed.txt";
 
 
@@ -1869,12 +1835,12 @@ namespace cald2beta4
                 createCanlendar(vcsb.ToString(), filePathName, folderPath);
 
             }
-            if (!File.Exists(sb))
-                createCanlendar(System.DateTime.Now.ToShortDateString(), sb, folderPath);
+            if (!File.Exists(doneFile))
+                createCanlendar(System.DateTime.Now.ToShortDateString(), doneFile, folderPath);
             else
             {
-                File.Delete(sb);
-                createCanlendar(System.DateTime.Now.ToShortDateString(), sb, folderPath);
+                File.Delete(doneFile);
+                createCanlendar(System.DateTime.Now.ToShortDateString(), doneFile, folderPath);
 
             }
 
@@ -1882,7 +1848,7 @@ namespace cald2beta4
 
         /// <summary>
         /// Writes the calendar file in order: canceled all-day events as blank placeholders
-        /// (skipped when flag is set), then existing timed events, then existing all-day events,
+        /// (skipped on a first sync), then existing timed events, then existing all-day events,
         /// all updated since sysTime; canceled timed events go to the change file by id.
         /// </summary>
         public void readAllCalendarandDownLoadBeta3()
@@ -1894,7 +1860,7 @@ namespace cald2beta4
             vcsb.Append("VERSION:2.0\n");
             //delete all day event 
             #region (||:delete all day events.:||)
-            if (!flag)
+            if (!isFirstSync)
             {
                 alldayEvents = getAllEvents("delfulldayt", "y");
 
@@ -2073,7 +2039,6 @@ namespace cald2beta4
 
             string changedFile = folderPath + @"changed.txt";
             string doneFile = folderPath + @"finishd.txt";
-            string testFile = folderPath + @"test.txt";
             eventEntryList = getAllEvents(true);
             FileStream fs = new FileStream(filePathName, FileMode.OpenOrCreate);
             StreamWriter sw = new StreamWriter(fs);
@@ -2099,25 +2064,22 @@ namespace cald2beta4
                 sw.Write("END:VEVENT\n");
             }
             commomEvents = getAllEvents("delcommon", "y");
-            FileStream aaa = new FileStream(changedFile, FileMode.OpenOrCreate);
-            StreamWriter aaaw = new StreamWriter(aaa);
+            FileStream changedStream = new FileStream(changedFile, FileMode.OpenOrCreate);
+            StreamWriter changedWriter = new StreamWriter(changedStream);
             foreach (EventEntry eee in commomEvents)
             {
-                aaaw.Write(writeChanged(eee, false));
+                changedWriter.Write(writeChanged(eee, false));
             }
-            aaaw.Flush();
-            aaaw.Close();
-            aaaw.Dispose();
+            changedWriter.Flush();
+            changedWriter.Close();
+            changedWriter.Dispose();
 
 
             ExistallDayEvents = getAllEvents("existfullday", "y");
-            DateTime dtsart = System.DateTime.Now;
             // Merge changes the server between the two reads, so the existing timed and all-day
             // lists are taken after the merge.
             if (ExistallDayEvents.Count > 0)
                 Merge(ExistallDayEvents);
-            DateTime dtsend = System.DateTime.Now;
-            TimeSpan waste = dtsend - dtsart;
             commomEvents = getAllEvents("existcommon", "y");
             foreach (EventEntry eee in commomEvents)
             {
@@ -2258,9 +2220,9 @@ namespace cald2beta4
                         else    // EventId=string.empty
                         {
 
-                            // When flag is set, events without an id are inserted with no check
+                            // On a first sync, events without an id are inserted with no check
                             // against the server.
-                            if (flag == false)
+                            if (isFirstSync == false)
                             {
                                 EventQuery fq = new EventQuery("https://www.google.com/calendar/feeds/default/private/full/");
                                 fq.StartTime = ce.dtStart;
@@ -2418,20 +2380,18 @@ namespace cald2beta4
 
                 AtomFeed atomfeed = new AtomFeed(feed);
                 atomfeed.Entries.Clear();
-                List<EventEntry> xxx = new List<EventEntry>();
-                EventEntry[] sss = notAccepted.ToArray();
-                for (int h = 0; h < sss.Length; h++)
+                EventEntry[] entries = notAccepted.ToArray();
+                for (int h = 0; h < entries.Length; h++)
                 {
-                    sss[h].BatchData = new GDataBatchEntryData("batysd" + h, GDataBatchOperationType.insert);
-                    atomfeed.Entries.Add(sss[h]);
-                    xxx.Add(sss[h]);
+                    entries[h].BatchData = new GDataBatchEntryData("batysd" + h, GDataBatchOperationType.insert);
+                    atomfeed.Entries.Add(entries[h]);
                     // The h != 0 test stops the first entry being sent alone, so flushes come
                     // after 981, 1961, and so on.
                     if (h % 980 == 0 && h != 0)
                     {
                         try
                         {
-                            EventFeed rrr = (EventFeed)service.Batch(atomfeed, new Uri(feed.Batch));
+                            service.Batch(atomfeed, new Uri(feed.Batch));
                             atomfeed.Entries.Clear();
                         }
                         catch
@@ -2543,18 +2503,16 @@ namespace cald2beta4
 
                 AtomFeed atomfeed = new AtomFeed(feed);
                 atomfeed.Entries.Clear();
-                List<EventEntry> xxx = new List<EventEntry>();
-                EventEntry[] sss = notAccepted.ToArray();
-                for (int h = 0; h < sss.Length; h++)
+                EventEntry[] entries = notAccepted.ToArray();
+                for (int h = 0; h < entries.Length; h++)
                 {
-                    sss[h].BatchData = new GDataBatchEntryData("batysd" + h, GDataBatchOperationType.insert);
-                    atomfeed.Entries.Add(sss[h]);
-                    xxx.Add(sss[h]);
+                    entries[h].BatchData = new GDataBatchEntryData("batysd" + h, GDataBatchOperationType.insert);
+                    atomfeed.Entries.Add(entries[h]);
                     if (h % 980 == 0 && h != 0)
                     {
                         try
                         {
-                            EventFeed rrr = (EventFeed)service.Batch(atomfeed, new Uri(feed.Batch));
+                            service.Batch(atomfeed, new Uri(feed.Batch));
                             atomfeed.Entries.Clear();
                         }
                         catch
